@@ -1,0 +1,15 @@
+// ReSharper disable once CheckNamespace
+namespace System.Runtime.CompilerServices
+{
+	[AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
+	internal sealed partial class RefSafetyRulesAttribute : Attribute
+	{
+		/// <summary>
+		/// Marks a module with the ref safety rules version it was built under.
+		/// </summary>
+		public RefSafetyRulesAttribute(int version)
+		{
+			Version = version;
+		}
+	}
+}
