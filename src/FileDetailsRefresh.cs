@@ -116,7 +116,7 @@ namespace QuabeNix.ZALVOTODeploy
 				}
 				catch (System.Exception x)
 				{
-					Diagnostics.Log.Current.Warning(x);
+					QuabeNix.Diagnostics.Log.Current.Warning(x);
 				}
 			}
 		}

@@ -1,5 +1,5 @@
-using QuabeNix.ZALVOTODeploy.Data;
 using QuabeNix.ZALVOTODeploy.Deployments;
+using QuabeNix.ZALVOTODeploy.Deployments.Agent;
 using QuabeNix.ZALVOTODeploy.Integration;
 using QuabeNix.ZALVOTODeploy.Library;
 using QuabeNix.ZALVOTODeploy.Packages;
@@ -41,6 +41,7 @@ namespace QuabeNix.ZALVOTODeploy
 			Info.Register<IPackageStepService>(() => new PackageStepConverter());
 			Info.Register<ITargetHostNameService>(() => new TargetHostNameService());
 			Info.Register<ILicenseInfoService>(() => ProductLicense.Current);
+			Info.Register<IPackageDefinitionRepository>(() => PackageDefinitionDataManager.Current);
 			// Dependencies are resolved when the factory runs, not when it is registered, so the
 			// order of registration does not matter here.
 			Info.Register<DeployWorkLoadStrategy>(() => new DeployWorkLoadStrategy(Info.Resolve<ILicenseInfoService>(),
@@ -64,11 +65,15 @@ namespace QuabeNix.ZALVOTODeploy
 
 		private static int Main()
 		{
-			// First check to see if we are being launched as the QA worker appdomain
+			// First check to see if we are being launched as the agent's deploy service appdomain
 			if (QuabeNix.Integration.AppDomainIntegration.IsCurrentAppDomain)
 			{
 				try
 				{
+					// The host closes the session to end the domain.
+					var service = new AgentDeployService();
+					service.Start();
+					service.Session.Closed.Wait();
 					return 0;
 				}
 				catch (Exception x)

@@ -41,7 +41,7 @@ namespace QuabeNix.ZALVOTODeploy
 					}
 					catch (Exception x)
 					{
-						Diagnostics.Log.Current.Warning(x);
+						QuabeNix.Diagnostics.Log.Current.Warning(x);
 					}
 					RepositorySettings.Current.Created = DateTime.Now;
 				}
@@ -71,7 +71,7 @@ namespace QuabeNix.ZALVOTODeploy
 			}
 			catch (Exception x)
 			{
-				Diagnostics.Log.Current.Error(x);
+				QuabeNix.Diagnostics.Log.Current.Error(x);
 			}
 		}
 

@@ -5,7 +5,6 @@ using System.Linq;
 using QuabeNix.Diagnostics;
 using QuabeNix.Library;
 using QuabeNix.License;
-using ValraTor;
 using QuabeNix.Runner;
 using QuabeNix.ZALVOTODeploy.Deployments;
 using QuabeNix.Service;

@@ -4,7 +4,7 @@ using System.Threading;
 using QuabeNix.Authentication;
 using QuabeNix.Data;
 using QuabeNix.Diagnostics;
-using QuabeNix.ZALVOTODeploy.Deployments.ComputerRunner;
+using static QuabeNix.ZALVOTODeploy.Deployments.ComputerRunner;
 using QuabeNix.ZALVOTODeploy.Integration;
 using QuabeNix.ZALVOTODeploy.Packages;
 using QuabeNix.Preferences;
@@ -121,7 +121,7 @@ namespace QuabeNix.ZALVOTODeploy
             var actualRunAs = DeploymentDataManager.Current.GetActualRunAsUser(deployment);
             config.Authentication.RunAs = actualRunAs;
 
-            config.Files.Set(Package.Definition.ActualCopyMode == CopyMode.Temporary, PerformanceSettings.Current.BandwidthLimitPercent);
+            config.Files.Set(Package.Definition.ActualCopyMode == CopyMode.CopyToTarget, PerformanceSettings.Current.BandwidthLimitPercent);
             config.Files.MaxOutputSize = DeploymentSettings.Current.MaxStepOutputSize;
 
             // Default credentials are the Target Service User

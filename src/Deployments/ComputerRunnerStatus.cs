@@ -44,7 +44,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 			Started = status.Started;
 			// A stage of zero means the runner has not reported one, so the previous status is
 			// kept.
-			Status = status.Stage == 0 ? source.Status : status.Stage;
+			Status = status.Stage == 0 ? source.Status : (DeploymentComputerStatus) status.Stage;
 			_finished = status.Finished;
 			// Steps are paired by position with the previous snapshot's steps; a position the
 			// previous snapshot lacks pairs with null.

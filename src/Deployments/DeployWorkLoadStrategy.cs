@@ -34,7 +34,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 				throw new System.ArgumentException("PackageDefinitionId is missing.", nameof(loadArguments));
 			}
 
-			var packageDefinition = _packageDefinitionRepository.Get(loadArguments.PackageDefinitionId);
+			var packageDefinition = _packageDefinitionRepository.Open(loadArguments.PackageDefinitionId);
 			if (packageDefinition == null)
 			{
 				throw new System.ArgumentException("Failed to find package definition by id.", nameof(loadArguments));

@@ -13,8 +13,6 @@ using QuabeNix.ZALVOTODeploy;
 using QuabeNix.ZALVOTODeploy.Integration;
 using QuabeNix.ZALVOTODeploy.Packages;
 using QuabeNix.ZALVOTODeploy.PerformanceCounters;
-using QuabeNix.ZALVOTODeploy.Server;
-using QuabeNix.ZALVOTODeploy.Server.Database.Sqlite;
 using QuabeNix.ZALVOTODeploy.Settings;
 using QuabeNix.Runner;
 using QuabeNix.Server;

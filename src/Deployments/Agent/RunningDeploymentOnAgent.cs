@@ -157,7 +157,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
             // DownloadFailedCondition is added to SourceConfig.Conditions, so it is only included
             // if it is added before the runner is first created.
             result.Conditions.AddRange(PackageDefinition.Conditions.Select(item => item.ConditionTester));
-            ComputerRunner.LoadAllSteps(PackageDefinition.Steps, StartAtStepId, result);
+            result.Steps.AddRange(Program.Info.Resolve<IPackageStepService>().Convert(PackageDefinition.Steps, StartAtStepId));
             return result.CreateRunner();
         }
 
@@ -181,26 +181,6 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
                 {
                     SourceConfig.Conditions.Add(new DownloadFailedCondition(ex));
                 }
-
-                try
-                {
-                    Runner.Process();
-                    // The triggers are stopped only when Process returns normally. After an
-                    // exception they keep running until Dispose.
-                    PendingMessageTrigger.Stop();
-                    StatusTrigger.Stop();
-                }
-                catch (Exception ex)
-                {
-                    Log.Current.Error(ex);
-                }
-                finally
-                {
-                    PackageDownloader.Cleanup();
-                    var pd = new PackageDownloader(LibraryVersionId);
-                    var defn = pd.DownloadAndExtract();
-                    PackageDefinition.UpdateFrom(defn);
-                }
             }
             catch (Exception ex)
             {
@@ -210,6 +190,8 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
             try
             {
                 Runner.Process();
+                // The triggers are stopped only when Process returns normally. After an
+                // exception they keep running until Dispose.
                 PendingMessageTrigger.Stop();
                 StatusTrigger.Stop();
             }
