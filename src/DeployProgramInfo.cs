@@ -14,6 +14,6 @@ namespace QuabeNix.ZALVOTODeploy
 	{
 		public static IDeployProgramInfo Root => (IDeployProgramInfo) Current;
 
-		public string ConsoleExecutable => Path.Combine(AppInfo.Entry.AssemblyDirectory, "ZALVOTODeployNotifications.exe");
+		public string ConsoleExecutable => Path.Combine(Path.GetDirectoryName(typeof(DeployProgramInfo).Assembly.Location), "ZALVOTODeployNotifications.exe");
 	}
 }

@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using QuabeNix.Data;
+using QuabeNix.Data.SQLite;
+using QuabeNix.Database;
+
+namespace QuabeNix.ZALVOTODeploy
+{
+	internal sealed partial class DeploySchema : DatabaseSchema
+	{
+		public DeploySchema() : this(Path.Combine(DataFolder, "Deploy.db"), DatabaseEncryptionMethod.None)
+		{
+		}
+
+		public DeploySchema(string dbPath, DatabaseEncryptionMethod encryption) : base(dbPath)
+		{
+		}
+
+		internal static string DataFolder => Path.Combine(AppInfo.Entry.CompanyCommonAppDataFolder, "ZALVOTO Deploy");
+
+		public override IEnumerable<string> Statements => Tables.Concat(PackageTables);
+
+		// Statuses are the enums' numbers; dates are local 'yyyy-MM-dd HH:mm:ss' text.
+		static readonly string[] Tables =
+		{
+			"CREATE TABLE IF NOT EXISTS Deployments (DeploymentId INTEGER PRIMARY KEY, PackageId INTEGER, PackageDefinitionId INTEGER, PackageName TEXT, PackagePath TEXT, ScheduleId INTEGER, CredentialsId INTEGER, Status INTEGER NOT NULL DEFAULT 1, Created DATETIME NOT NULL DEFAULT (datetime('now', 'localtime')), Started DATETIME, Ended DATETIME, ScanAfterDeployment BOOLEAN, InventoryScanProfileId INTEGER, CopyMode INTEGER NOT NULL DEFAULT 0, IgnoreTargetFilters BOOLEAN NOT NULL DEFAULT 0, UseZALVOTOInventoryUser BOOLEAN NOT NULL DEFAULT 0, SendNotify BOOLEAN NOT NULL DEFAULT 0, OfflineStatusId INTEGER)",
+			"CREATE TABLE IF NOT EXISTS DeploymentComputers (DeploymentComputerId INTEGER PRIMARY KEY, DeploymentId INTEGER NOT NULL, Name TEXT NOT NULL COLLATE NOCASE, HostName TEXT COLLATE NOCASE, Status INTEGER NOT NULL DEFAULT 1, Error TEXT, Started DATETIME, Ended DATETIME, ErrorStepId INTEGER, DeploymentUser TEXT, StartStepId INTEGER, Prioritized DATETIME)",
+			"CREATE INDEX IF NOT EXISTS DeploymentComputers_DeploymentId ON DeploymentComputers (DeploymentId)",
+			"CREATE TABLE IF NOT EXISTS DeploymentComputerSteps (DeploymentComputerStepId INTEGER PRIMARY KEY, DeploymentComputerId INTEGER NOT NULL, Number TEXT, Title TEXT, ReturnCode INTEGER, Started DATETIME, Finished DATETIME, Error TEXT, IsFailed BOOLEAN, OutputFile TEXT, CopyBytesPerSecond INTEGER, CopyPercent INTEGER, Note TEXT, NestedPackageId INTEGER, RunAs INTEGER, StepRan BOOLEAN)",
+			"CREATE INDEX IF NOT EXISTS DeploymentComputerSteps_DeploymentComputerId ON DeploymentComputerSteps (DeploymentComputerId)",
+			"CREATE TABLE IF NOT EXISTS DeploymentNestedPackages (DeploymentNestedPackageId INTEGER PRIMARY KEY, DeploymentId INTEGER NOT NULL, PackageId INTEGER NOT NULL)",
+			"CREATE TABLE IF NOT EXISTS Schedules (ScheduleId INTEGER PRIMARY KEY, Name TEXT, IsEnabled BOOLEAN NOT NULL DEFAULT 1, LastError TEXT, CredentialsId INTEGER, OfflineStatusId INTEGER, DeploymentTimeout INTEGER, SendNotify BOOLEAN NOT NULL DEFAULT 0, SendNotifyType TEXT)",
+			"CREATE TABLE IF NOT EXISTS ScheduleTriggers (ScheduleTriggerId INTEGER PRIMARY KEY, ScheduleId INTEGER NOT NULL, Type TEXT NOT NULL DEFAULT 'Time', StartTime DATETIME, RepeatMinutes INTEGER, WindowStart TEXT, WindowEnd TEXT)",
+			"CREATE TABLE IF NOT EXISTS SchedulePackages (SchedulePackageId INTEGER PRIMARY KEY, ScheduleId INTEGER NOT NULL, PackageId INTEGER NOT NULL)",
+			"CREATE TABLE IF NOT EXISTS ScheduleTargets (ScheduleTargetId INTEGER PRIMARY KEY, ScheduleId INTEGER NOT NULL, Name TEXT NOT NULL)",
+			"CREATE TABLE IF NOT EXISTS ScheduleComputers (ScheduleComputerId INTEGER PRIMARY KEY, ScheduleId INTEGER NOT NULL, PackageId INTEGER NOT NULL, Name TEXT NOT NULL COLLATE NOCASE, SuccessCount INTEGER NOT NULL DEFAULT 0, FailCount INTEGER NOT NULL DEFAULT 0)",
+			"CREATE TABLE IF NOT EXISTS OfflineStatus (OfflineStatusId INTEGER PRIMARY KEY, UsePing BOOLEAN NOT NULL DEFAULT 0, TryWol BOOLEAN NOT NULL DEFAULT 0, Retry BOOLEAN NOT NULL DEFAULT 0)",
+			"CREATE TABLE IF NOT EXISTS RetryQueueComputers (RetryQueueComputerId INTEGER PRIMARY KEY, Name TEXT NOT NULL UNIQUE COLLATE NOCASE, LastTry DATETIME)",
+			"CREATE TABLE IF NOT EXISTS RetryQueuePackages (RetryQueuePackageId INTEGER PRIMARY KEY, RetryQueueComputerId INTEGER NOT NULL, PackageId INTEGER NOT NULL, Created DATETIME NOT NULL DEFAULT (datetime('now', 'localtime')), IsRunning BOOLEAN NOT NULL DEFAULT 0)",
+			"CREATE TABLE IF NOT EXISTS TargetFilters (TargetFilterId INTEGER PRIMARY KEY, Pattern TEXT NOT NULL, IsInclude BOOLEAN NOT NULL DEFAULT 0)",
+			"CREATE TABLE IF NOT EXISTS Credentials (CredentialsId INTEGER PRIMARY KEY, UserName TEXT, Password TEXT, IsDefault BOOLEAN NOT NULL DEFAULT 0)",
+			"CREATE TABLE IF NOT EXISTS OsStats (OsStatId INTEGER PRIMARY KEY, Version TEXT NOT NULL, Architecture INTEGER NOT NULL, Type INTEGER NOT NULL, Count INTEGER NOT NULL DEFAULT 0, UNIQUE (Version, Architecture, Type))",
+			"CREATE TABLE IF NOT EXISTS UnusedFiles (UnusedFileId INTEGER PRIMARY KEY, Path TEXT NOT NULL)",
+		};
+	}
+
+	// One-call helpers over DatabaseManager.Current and typed reads of query rows.
+	internal static class DeployDb
+	{
+		internal static int Execute(string sql, params object[] args)
+		{
+			using (SqliteConnection db = DatabaseManager.Current.Connect())
+			{
+				return db.Execute(sql, args);
+			}
+		}
+
+		internal static T Value<T>(string sql, params object[] args)
+		{
+			using (SqliteConnection db = DatabaseManager.Current.Connect())
+			{
+				return db.QueryValue<T>(sql, args);
+			}
+		}
+
+		internal static List<DataRow> Rows(string sql, params object[] args)
+		{
+			using (SqliteConnection db = DatabaseManager.Current.Connect())
+			{
+				return db.QueryRows(sql, args);
+			}
+		}
+
+		internal static List<DataRow> QueryRows(this SqliteConnection db, string sql, params object[] args) => db.Query(sql, args).Rows.Cast<DataRow>().ToList();
+
+		internal static T Get<T>(this DataRow row, string column) => (T) Convert(row.Table.Columns.Contains(column) ? row[column] : null, typeof(T));
+
+		static object Convert(object value, Type type)
+		{
+			Type underlying = Nullable.GetUnderlyingType(type);
+			if (value == null || value is DBNull)
+			{
+				return type == typeof(Error) ? Error.Empty : type.IsValueType && underlying == null ? Activator.CreateInstance(type) : null;
+			}
+			type = underlying ?? type;
+			if (typeof(TypedId).IsAssignableFrom(type) || type.IsEnum)
+			{
+				int number = System.Convert.ToInt32(value, CultureInfo.InvariantCulture);
+				return type.IsEnum ? Enum.ToObject(type, number) : Activator.CreateInstance(type, number);
+			}
+			if (type == typeof(Error))
+			{
+				return Error.Create(value.ToString());
+			}
+			if (type == typeof(bool) && value is string text)
+			{
+				return text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase);
+			}
+			return type == typeof(DateTime) && value is string date ? DateTime.Parse(date, CultureInfo.InvariantCulture) : System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+		}
+	}
+}
