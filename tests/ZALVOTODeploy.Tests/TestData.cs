@@ -1,8 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using QuabeNix.Data;
+using QuabeNix.License;
+using QuabeNix.Service;
 using QuabeNix.ZALVOTODeploy;
 using Xunit;
 
@@ -24,6 +27,26 @@ namespace ZALVOTODeploy.Tests
 			Assert.NotNull(Program.Info);
 			DatabaseManager.Initialize(new DeploySchema());
 			return folder;
+		}
+
+		/// <summary>
+		/// Runs one pass of a service thread, as its timer would.
+		/// </summary>
+		public static void RunPass(ServiceThread thread) =>
+			typeof(ServiceThread).GetMethod("Execute", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(thread, null);
+
+		/// <summary>
+		/// Loads an enterprise licence in memory for the test's own call; disposing returns to free mode.
+		/// </summary>
+		public static IDisposable Enterprise()
+		{
+			ProductLicense.Current.LoadLicenseInMemory(new AALicense { Id = Guid.NewGuid(), IsValid = true, IsEnterprise = true });
+			return new Restore();
+		}
+
+		sealed class Restore : IDisposable
+		{
+			public void Dispose() => ProductLicense.Current.LoadLicenseInMemory(null);
 		}
 
 		public static void WaitFor(Func<bool> condition, string what, int seconds = 30)
