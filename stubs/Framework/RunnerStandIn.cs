@@ -75,21 +75,14 @@ namespace QuabeNix.Runner
 			try
 			{
 				Change(() => _status.Stage = RunnerStage.Running);
-				Check(null, started);
+				// Conditions that need no target (a failed ping or wake) are tested before the host is reached.
+				TestConditions(Config.Conditions.LocalConditions, started);
 				if (Config.HostEntry == null || Config.HostEntry.AddressList.Length == 0)
 				{
 					throw new HostNotResolvedException(Config.ResolvedHostName);
 				}
 				TargetInfo = new RunnerTargetInfo { OperatingSystem = OperatingSystemInfo.Local };
-				foreach (ICondition condition in Config.Conditions.LocalConditions.Concat(Config.Conditions.TargetConditions).Where(item => item.IsEnabled))
-				{
-					Check(null, started);
-					ITestResult result = condition.Test(TargetInfo);
-					if (result != null && !result.IsPassed)
-					{
-						throw new RunnerException(result.Message);
-					}
-				}
+				TestConditions(Config.Conditions.TargetConditions, started);
 				WalkSteps(started);
 				Change(_status.FinishSuccess);
 			}
@@ -98,6 +91,20 @@ namespace QuabeNix.Runner
 				// A thread abort is rethrown after this block; the status still records it.
 				Change(() => _status.FinishError(ex is ThreadAbortException ? new AbortedException() : ex));
 			}
+		}
+
+		void TestConditions(IEnumerable<ICondition> conditions, DateTime started)
+		{
+			foreach (ICondition condition in conditions.Where(item => item.IsEnabled))
+			{
+				Check(null, started);
+				ITestResult result = condition.Test(TargetInfo);
+				if (result != null && !result.IsPassed)
+				{
+					throw new RunnerException(result.Message);
+				}
+			}
+			Check(null, started);
 		}
 
 		void Check(IStep step, DateTime started)
