@@ -254,6 +254,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 			AllRunningHostNames.Clear();
 			AllRunningHostNames.UnionWith(runningComputers.Select(computer => computer.ResolvedHostName));
 			Interlocked.Exchange(ref _allRunningComputersTotal, runningComputers.Count);
+			DeploymentCounters.NumberOfRunningDeployments.RawValue = runningComputers.Count;
 		}
 
 		/// <summary>
