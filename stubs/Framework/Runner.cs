@@ -292,7 +292,9 @@ namespace QuabeNix.Runner
 		{
 		}
 
-		public RunnerConfig(string hostName, string runnerName, TimeSpan timeout) : this(hostName, runnerName, timeout, HostProbe.Resolve(hostName))
+		// A named target is looked up through the program's host-name service, the one ComputerRunner resolves its targets with.
+		public RunnerConfig(string hostName, string runnerName, TimeSpan timeout) : this(hostName, runnerName, timeout,
+			hostName == null || ProgramInfo.Current == null ? HostProbe.Resolve(hostName) : ProgramInfo.Current.Resolve<ITargetHostNameService>().Lookup(hostName).HostEntry)
 		{
 		}
 
