@@ -112,5 +112,7 @@ namespace QuabeNix.ZALVOTODeploy.Integration
 	{
 		// Published by the agent host with each reply of an agent running a deployment.
 		public static readonly NotifyPublisher<Transfer> Response = new NotifyPublisher<Transfer>();
+
+		static DeployResponseFromAgent() => AgentHost.ResponseSink = Response.Publish;
 	}
 }
