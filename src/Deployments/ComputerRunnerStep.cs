@@ -98,7 +98,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
             // Compares every field so that any change, such as copy progress, counts as different
             // and can trigger a save.
             return _computerId == other._computerId && _deploymentId == other._deploymentId && CopyBytesPerSecond == other.CopyBytesPerSecond
-                   && CopyPercent == other.CopyPercent && Error.Equals(other.Error) && Finished.Equals(other.Finished) && Equals(Id, other.Id)
+                   && CopyPercent == other.CopyPercent && Equals(Error, other.Error) && Finished.Equals(other.Finished) && Equals(Id, other.Id)
                    && IsEnabled == other.IsEnabled && IsFailed == other.IsFailed && Equals(NestedPackageId, other.NestedPackageId)
                    && string.Equals(Note, other.Note) && StepRan.Equals(other.StepRan) && string.Equals(Number, other.Number)
                    && Equals(Output, other.Output) && ReturnCode == other.ReturnCode && RunAs == other.RunAs && Started.Equals(other.Started)

@@ -30,11 +30,13 @@ namespace QuabeNix.ZALVOTODeploy.Packages
 				var rows = db.Query("select * from Packages where PackageId = @0", id).Rows;
 				if (rows.Count == 0) return null;
 				var row = rows[0];
-				return new Package
+				var definition = PackageDefinition.Open(TypedId.From<PackageDefinitionId>(row["PackageDefinitionId"]));
+				// Callers read Definition unchecked: a package whose definition is gone is gone.
+				return definition == null ? null : new Package
 				{
 					Id = id, Name = row["Name"] as string, Path = row["Path"] as string ?? row["Name"] as string,
 					LibraryPackageVersionId = TypedId.From<LibraryPackageVersionId>(row["LibraryPackageVersionId"]),
-					Definition = PackageDefinition.Open(TypedId.From<PackageDefinitionId>(row["PackageDefinitionId"])),
+					Definition = definition,
 				};
 			}
 		}
