@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using QuabeNix.Diagnostics;
 using QuabeNix.Serialization;
 
 namespace QuabeNix.Runner
@@ -72,6 +73,9 @@ namespace QuabeNix.Runner
 				return;
 			}
 			DateTime started = DateTime.Now;
+			// The runner logs under the instance name the caller sets (SetLogInfo).
+			string name = $"{Config.Diagnostics.InstanceName} {Config.ResolvedHostName}";
+			Log.Current.Info(name + ": started");
 			try
 			{
 				Change(() => _status.Stage = RunnerStage.Running);
@@ -98,6 +102,7 @@ namespace QuabeNix.Runner
 				// A thread abort is rethrown after this block; the status still records it.
 				Change(() => _status.FinishError(ex is ThreadAbortException ? new AbortedException() : ex));
 			}
+			Log.Current.Info($"{name}: {_status}");
 		}
 
 		void Check(IStep step, DateTime started)
