@@ -15,8 +15,10 @@ namespace ZALVOTODeploy.Tests
 		// Package 1: install, command and nested package 2 (one install step).
 		const string Packages = @"insert into PackageDefinitions (PackageDefinitionId) values (1), (2);
 			insert into Packages (PackageId, Name, PackageDefinitionId) values (1, 'Main', 1), (2, 'Inner', 2);
-			insert into PackageSteps (PackageStepId, PackageDefinitionId, Position, Type, Title, TargetPackageDefinitionId) values
-			(1, 1, 0, 'Install', 'Install', null), (2, 1, 1, 'Command', 'Command', null), (3, 1, 2, 'NestedPackage', 'Nested', 2), (4, 2, 0, 'Install', 'Inner', null)";
+			insert into PackageSteps (PackageStepId, PackageDefinitionId, Type, Title, TargetPackageDefinitionId) values
+			(1, 1, 'Install', 'Install', null), (2, 1, 'Command', 'Command', null), (3, 1, 'NestedPackage', 'Nested', 2), (4, 2, 'Install', 'Inner', null)";
+
+		const string Statuses = "select c.Status, d.Status from DeploymentComputers c join Deployments d using (DeploymentId)";
 
 		static void Queue(int id, int packageId, params string[] computers)
 		{
@@ -51,7 +53,7 @@ namespace ZALVOTODeploy.Tests
 		static string Rows(string sql) => string.Join(";", DeployDb.Rows(sql).Select(row => string.Join(",", row.ItemArray)));
 
 		[Fact]
-		public void QueuedDeploymentRunsInFreeModeAndGonePackageOrDefinitionAborts()
+		public void FreeModeRunSavesEveryStatusAndGonePackageAborts()
 		{
 			TestData.NewDataFolder();
 			DeployDb.Execute(Packages + "; insert into Credentials (UserName, IsDefault) values ('deployer', 1)");
@@ -72,7 +74,7 @@ namespace ZALVOTODeploy.Tests
 			Assert.Equal("5,1;6,2;6,3", Rows("select Status, DeploymentId from Deployments where Ended is not null"));
 			Assert.Equal($"5,localhost,deployer;5,{Dns.GetHostName()},deployer;6,no-such-host.invalid,deployer;7,,;7,,",
 				Rows("select Status, HostName, DeploymentUser from DeploymentComputers where Ended is not null"));
-			Assert.Contains("could not be resolved", DeployDb.Value<string>("select Error from DeploymentComputers where DeploymentComputerId = 3"));
+			Assert.Contains("not be resolved", DeployDb.Value<string>("select Error from DeploymentComputers where Error is not null"));
 			Assert.Equal("1,1,Install,True,0;2,1,Install,True,0", Rows("select DeploymentComputerId, Number, Title, StepRan, ReturnCode from DeploymentComputerSteps"));
 		}
 
@@ -89,7 +91,7 @@ namespace ZALVOTODeploy.Tests
 				Run(Runners(1, 2));
 			}
 			Assert.Equal("1,Install,False,Skipped;2,Command,True,;3,Nested,True,;3.1,Inner,True,", Rows("select Number, Title, StepRan, Note from DeploymentComputerSteps"));
-			Assert.Equal("5,4;6,5", Rows("select c.Status, d.Status from DeploymentComputers c join Deployments d using (DeploymentId)"));
+			Assert.Equal("5,4;6,5", Rows(Statuses));
 		}
 
 		[Fact]
@@ -123,7 +125,7 @@ namespace ZALVOTODeploy.Tests
 			var runners = Runners(1);
 			DeployDb.Execute("update Deployments set Status = 3");
 			Run(runners);
-			Assert.Equal("7,6;7,6", Rows("select c.Status, d.Status from DeploymentComputers c join Deployments d using (DeploymentId) order by c.Status"));
+			Assert.Equal("7,6;7,6", Rows(Statuses));
 		}
 
 		[Fact]
