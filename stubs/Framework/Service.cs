@@ -27,10 +27,6 @@ namespace QuabeNix.Service
 		{
 			_interval = interval;
 			_firstRunDelay = firstRunDelay;
-			lock (All)
-			{
-				All.Add(this);
-			}
 		}
 
 		public static IEnumerable<ServiceThread> AllThreads
