@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -34,6 +35,14 @@ namespace ZALVOTODeploy.Tests
 		/// </summary>
 		public static void RunPass(ServiceThread thread) =>
 			typeof(ServiceThread).GetMethod("Execute", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(thread, null);
+
+		// Drops a thread the test built (and never started) from ServiceThread.AllThreads.
+		public static void Forget(ServiceThread thread)
+		{
+			var all = (List<ServiceThread>) typeof(ServiceThread).GetField("All", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+			lock (all)
+				all.Remove(thread);
+		}
 
 		/// <summary>
 		/// Loads an enterprise licence in memory for the test's own call; disposing returns to free mode.
