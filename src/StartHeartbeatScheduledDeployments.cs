@@ -110,8 +110,6 @@ namespace QuabeNix.ZALVOTODeploy
                     try
                     {
                         StartHeartbeatSchedule(schedule, onlineComputers);
-                        // A successful run clears the error left by an earlier failure.
-                        _scheduleDataManager.SetLastError(schedule.Id, Error.Empty);
                     }
                     catch (Exception exception)
                     {
@@ -198,8 +196,7 @@ namespace QuabeNix.ZALVOTODeploy
             catch (Exception exception)
             {
                 Log.Current.Error(exception);
-                // The error is recorded here with the wrapper intact; the caller then overwrites
-                // it with Error.Empty because this method does not rethrow.
+                // The error is recorded here with the wrapper intact and stays the schedule's last error.
                 _scheduleDataManager.SetLastError(schedule.Id, Error.Create(exception));
             }
         }

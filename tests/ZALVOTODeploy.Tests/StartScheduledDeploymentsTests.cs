@@ -48,7 +48,7 @@ namespace ZALVOTODeploy.Tests
 		{
 			TestData.NewDataFolder();
 			AddPackages();
-			var due = DateTime.Now.AddSeconds(1);
+			var due = DateTime.Now.AddSeconds(2);
 			AddSchedule(1, due, "PC1,PC2,PC3", 1, 2);
 			AddSchedule(2, due, "PC1", 1, 99);
 			using (TestData.Enterprise())
@@ -74,7 +74,7 @@ namespace ZALVOTODeploy.Tests
 		{
 			TestData.NewDataFolder();
 			AddPackages();
-			var due = DateTime.Now.AddSeconds(1);
+			var due = DateTime.Now.AddSeconds(2);
 			AddSchedule(1, due, "PC1", 3);
 			using (TestData.Enterprise())
 				Run(thread =>
