@@ -34,22 +34,15 @@ namespace ZALVOTODeploy.Tests
 		{
 			Prepare();
 			var thread = new StartHeartbeatScheduledDeployments(ScheduleDataManager.Current, DeploymentDataManager.Current);
-			try
+			using (TestData.Enterprise())
 			{
-				using (TestData.Enterprise())
-				{
-					TestData.RunPass(thread);
-					Assert.Equal(1, Deployed("PC1"));
-					Assert.Equal(1, DeployDb.Value<int>("select count(*) from DeploymentComputers"));
-					Assert.Contains("disk full", DeployDb.Value<string>("select LastError from Schedules where ScheduleId = 2"));
+				TestData.RunPass(thread);
+				Assert.Equal(1, Deployed("PC1"));
+				Assert.Equal(1, DeployDb.Value<int>("select count(*) from DeploymentComputers"));
+				Assert.Contains("disk full", DeployDb.Value<string>("select LastError from Schedules where ScheduleId = 2"));
 
-					TestData.RunPass(thread);
-					Assert.Equal(1, DeployDb.Value<int>("select count(*) from Deployments"));
-				}
-			}
-			finally
-			{
-				TestData.Forget(thread);
+				TestData.RunPass(thread);
+				Assert.Equal(1, DeployDb.Value<int>("select count(*) from Deployments"));
 			}
 		}
 

@@ -37,7 +37,6 @@ namespace ZALVOTODeploy.Tests
 				ScheduleDataManager.Current.Inserted.Published -= changed;
 				ScheduleDataManager.Current.Updated.Published -= changed;
 				ScheduleDataManager.Current.Deleted.Published -= changed;
-				TestData.Forget(thread);
 			}
 		}
 

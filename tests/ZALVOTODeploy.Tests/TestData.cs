@@ -36,14 +36,6 @@ namespace ZALVOTODeploy.Tests
 		public static void RunPass(ServiceThread thread) =>
 			typeof(ServiceThread).GetMethod("Execute", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(thread, null);
 
-		// Drops a thread the test built (and never started) from ServiceThread.AllThreads.
-		public static void Forget(ServiceThread thread)
-		{
-			var all = (List<ServiceThread>) typeof(ServiceThread).GetField("All", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-			lock (all)
-				all.Remove(thread);
-		}
-
 		/// <summary>
 		/// Loads an enterprise licence in memory for the test's own call; disposing returns to free mode.
 		/// </summary>
