@@ -93,11 +93,12 @@ namespace QuabeNix.ZALVOTODeploy
 			{
 				return;
 			}
+			// Step paths are expanded as the file details expand them ($(Repository) and other variables).
+			List<string> used = FileDetail.FileDetail.GetAllFilesInUse()
+				.Select(detail => System.IO.Path.GetFullPath(System.IO.Path.Combine(root, detail.GetExpandedFilePath())).TrimEnd('/', '\\'))
+				.ToList();
 			using (SqliteConnection db = DatabaseManager.Current.Connect())
 			{
-				List<string> used = db.QueryRows("select FilePath from PackageSteps where FilePath is not null and FilePath <> ''")
-					.Select(row => System.IO.Path.GetFullPath(System.IO.Path.Combine(root, Environment.ExpandEnvironmentVariables(row.Get<string>("FilePath")))).TrimEnd('/', '\\'))
-					.ToList();
 				db.Execute("delete from UnusedFiles");
 				foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories).Select(System.IO.Path.GetFullPath))
 				{

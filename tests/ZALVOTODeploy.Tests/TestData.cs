@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using QuabeNix.Data;
@@ -47,6 +50,26 @@ namespace ZALVOTODeploy.Tests
 		sealed class Restore : IDisposable
 		{
 			public void Dispose() => ProductLicense.Current.LoadLicenseInMemory(null);
+		}
+
+		/// <summary>
+		/// Forgets a thread a test built (its constructor registers it) and takes its handlers off the given publishers.
+		/// </summary>
+		public static void Forget(ServiceThread thread, params PropertyChangedPublisher[] publishers)
+		{
+			foreach (var publisher in publishers)
+			{
+				var handlers = (Delegate) typeof(PropertyChangedPublisher).GetField("Published", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(publisher);
+				foreach (var handler in handlers?.GetInvocationList().Where(h => h.Target == thread) ?? Enumerable.Empty<Delegate>())
+				{
+					publisher.Published -= (PropertyChangedEventHandler) handler;
+				}
+			}
+			var all = (IList) typeof(ServiceThread).GetField("All", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+			lock (all)
+			{
+				all.Remove(thread);
+			}
 		}
 
 		public static void WaitFor(Func<bool> condition, string what, int seconds = 30)
