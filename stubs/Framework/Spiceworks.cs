@@ -71,7 +71,7 @@ namespace QuabeNix.Spiceworks
 					if (full)
 					{
 						db.Execute("delete from SpiceworksGroups");
-						db.Execute("delete from SpiceworksComputers where SpiceworksCollectionId not in (" + string.Join(",", computers.Keys.Select(id => id.Value).DefaultIfEmpty(-1)) + ")");
+						db.Execute("delete from SpiceworksComputers where SpiceworksCollectionId not in (" + string.Join(",", groups.Select(group => group.Id.Value).DefaultIfEmpty(-1)) + ")");
 					}
 					foreach (SpiceworksGroup group in groups)
 					{
