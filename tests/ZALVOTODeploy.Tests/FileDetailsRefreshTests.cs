@@ -31,20 +31,21 @@ namespace ZALVOTODeploy.Tests
 				FileDetail Detail() => FileDetailServer.Current.OpenAll().Single();
 				Assert.True(Detail().Exists);
 				Assert.Equal(100, Detail().Size);
-				// The first pass refills every detail; later ones refresh only what the watcher queued.
+				// The first pass refills every detail; later ones refresh only what the watcher queued. The
+				// watcher starts on a thread of its own, so a file is written until its change is seen.
 				TestData.RunPass(thread);
-				File.WriteAllBytes(file, new byte[200]);
-				TestData.WaitFor(() => { TestData.RunPass(thread); return Detail().Size == 200; }, "the change");
+				bool Sees(string path, int size)
+				{
+					File.WriteAllBytes(path, new byte[size]);
+					TestData.RunPass(thread);
+					return Detail().Size == size;
+				}
+				TestData.WaitFor(() => Sees(file, 200), "the change", 10);
 				File.Delete(file);
-				TestData.WaitFor(() => { TestData.RunPass(thread); return !Detail().Exists && Detail().Size == null; }, "the deletion");
+				TestData.WaitFor(() => { TestData.RunPass(thread); return !Detail().Exists && Detail().Size == null; }, "the deletion", 10);
 
 				RepositorySettings.Current.Path = other;
-				TestData.WaitFor(() =>
-				{
-					File.WriteAllBytes(Path.Combine(other, "app.msi"), new byte[300]);
-					TestData.RunPass(thread);
-					return Detail().Size == 300;
-				}, "a change under the new path", 10);
+				TestData.WaitFor(() => Sees(Path.Combine(other, "app.msi"), 300), "a change under the new path", 10);
 			}
 			finally
 			{
