@@ -1,7 +1,8 @@
 using System;
-using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using QuabeNix.Data;
@@ -48,6 +49,21 @@ namespace ZALVOTODeploy.Tests
 		sealed class Restore : IDisposable
 		{
 			public void Dispose() => ProductLicense.Current.LoadLicenseInMemory(null);
+		}
+
+		/// <summary>
+		/// Takes the handlers of a thread a test built off the given publishers.
+		/// </summary>
+		public static void Forget(ServiceThread thread, params PropertyChangedPublisher[] publishers)
+		{
+			foreach (var publisher in publishers)
+			{
+				var handlers = (Delegate) typeof(PropertyChangedPublisher).GetField("Published", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(publisher);
+				foreach (var handler in handlers?.GetInvocationList().Where(h => h.Target == thread) ?? Enumerable.Empty<Delegate>())
+				{
+					publisher.Published -= (PropertyChangedEventHandler) handler;
+				}
+			}
 		}
 
 		public static void WaitFor(Func<bool> condition, string what, int seconds = 30)
