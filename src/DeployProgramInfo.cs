@@ -1,4 +1,6 @@
 using System.IO;
+using QuabeNix.Runner;
+using QuabeNix.ZALVOTODeploy.Packages;
 
 namespace QuabeNix.ZALVOTODeploy
 {
@@ -12,6 +14,11 @@ namespace QuabeNix.ZALVOTODeploy
 
 	internal sealed class DeployProgramInfo : ProgramInfo, IDeployProgramInfo
 	{
+		public DeployProgramInfo()
+		{
+			Register<ICollectionCondition, ICondition>(condition => new ServerCollectionCondition(condition));
+		}
+
 		public static IDeployProgramInfo Root => (IDeployProgramInfo) Current;
 
 		public string ConsoleExecutable => Path.Combine(Path.GetDirectoryName(typeof(DeployProgramInfo).Assembly.Location), "ZALVOTODeployNotifications.exe");

@@ -80,8 +80,8 @@ namespace QuabeNix.ZALVOTODeploy.Packages
 		public ICondition ConditionTester => Program.Info.Resolve<ICollectionCondition, ICondition>(this);
 	}
 
-	// The server's tester of a collection condition, found by Program.Info as the ICondition made from an
-	// ICollectionCondition (an agent registers its own). The server's conditions are not told the target,
+	// The server's tester of a collection condition, registered by DeployProgramInfo as the ICondition made from
+	// an ICollectionCondition (an agent registers its own). The server's conditions are not told the target,
 	// so an enabled one fails rather than guess.
 	[Streamable]
 	public sealed class ServerCollectionCondition : ICondition

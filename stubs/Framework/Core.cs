@@ -183,7 +183,11 @@ namespace QuabeNix
 
 		public ProgramInfo()
 		{
+			// The framework's defaults, resolved before anyone registers them.
 			Register<ILogManager>(() => new LogManager());
+			Register<Cloud.IPublicZALVOTOCloud>(() => new Cloud.PublicZALVOTOCloud());
+			Register<Runner.IRunner, Runner.IRunnerStatus>(runner => new Runner.RunnerStatus());
+			Register<Runner.IRunner, Runner.ITargetInfo>(runner => new Runner.RunnerTargetInfo());
 		}
 
 		public static IProgramInfo Current { get; private set; }
@@ -221,30 +225,7 @@ namespace QuabeNix
 					return list.ToList();
 				}
 			}
-			// A framework default: a concrete type that implements the service, built with the argument when its
-			// constructor takes it.
-			var constructor = new[] { typeof(ProgramInfo).Assembly, service.Assembly, arg?.Assembly }.Where(a => a != null).Distinct()
-				.SelectMany(a =>
-				{
-					try
-					{
-						return a.GetTypes();
-					}
-					catch (ReflectionTypeLoadException e)
-					{
-						return e.Types.Where(t => t != null).ToArray();
-					}
-				})
-				.Where(t => !t.IsAbstract && !t.IsInterface && !t.ContainsGenericParameters && service.IsAssignableFrom(t) && service != t)
-				.SelectMany(t => t.GetConstructors(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
-				.Where(c => c.GetParameters().Length == 0 || arg != null && c.GetParameters().Length == 1 && c.GetParameters()[0].ParameterType.IsAssignableFrom(arg))
-				.OrderByDescending(c => c.GetParameters().Length).FirstOrDefault();
-			if (constructor == null)
-			{
-				return new List<Registration>();
-			}
-			Add(arg, service, a => constructor.Invoke(constructor.GetParameters().Length == 0 ? null : new[] { a }), false);
-			return Find(arg, service);
+			return new List<Registration>();
 		}
 
 		public T Resolve<T>()
