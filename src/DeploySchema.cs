@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using QuabeNix.Data;
@@ -79,28 +78,7 @@ namespace QuabeNix.ZALVOTODeploy
 
 		internal static T Get<T>(this DataRow row, string column) => (T) Convert(row.Table.Columns.Contains(column) ? row[column] : null, typeof(T));
 
-		static object Convert(object value, Type type)
-		{
-			Type underlying = Nullable.GetUnderlyingType(type);
-			if (value == null || value is DBNull)
-			{
-				return type == typeof(Error) ? Error.Empty : type.IsValueType && underlying == null ? Activator.CreateInstance(type) : null;
-			}
-			type = underlying ?? type;
-			if (typeof(TypedId).IsAssignableFrom(type) || type.IsEnum)
-			{
-				int number = System.Convert.ToInt32(value, CultureInfo.InvariantCulture);
-				return type.IsEnum ? Enum.ToObject(type, number) : Activator.CreateInstance(type, number);
-			}
-			if (type == typeof(Error))
-			{
-				return Error.Create(value.ToString());
-			}
-			if (type == typeof(bool) && value is string text)
-			{
-				return text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase);
-			}
-			return type == typeof(DateTime) && value is string date ? DateTime.Parse(date, CultureInfo.InvariantCulture) : System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
-		}
+		static object Convert(object value, Type type) =>
+			(value == null || value is DBNull) && type.IsValueType && Nullable.GetUnderlyingType(type) == null ? Activator.CreateInstance(type) : DbValue.To(value, type);
 	}
 }
