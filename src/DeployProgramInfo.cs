@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 namespace QuabeNix.ZALVOTODeploy
@@ -14,6 +15,6 @@ namespace QuabeNix.ZALVOTODeploy
 	{
 		public static IDeployProgramInfo Root => (IDeployProgramInfo) Current;
 
-		public string ConsoleExecutable => Path.Combine(Path.GetDirectoryName(typeof(DeployProgramInfo).Assembly.Location), "ZALVOTODeployNotifications.exe");
+		public string ConsoleExecutable => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZALVOTODeployNotifications.exe");
 	}
 }
