@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using QuabeNix.Runner;
 using QuabeNix.ZALVOTODeploy.Packages;
@@ -21,6 +22,6 @@ namespace QuabeNix.ZALVOTODeploy
 
 		public static IDeployProgramInfo Root => (IDeployProgramInfo) Current;
 
-		public string ConsoleExecutable => Path.Combine(Path.GetDirectoryName(typeof(DeployProgramInfo).Assembly.Location), "ZALVOTODeployNotifications.exe");
+		public string ConsoleExecutable => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZALVOTODeployNotifications.exe");
 	}
 }
