@@ -9,7 +9,7 @@ using QuabeNix.Database;
 
 namespace QuabeNix.ZALVOTODeploy
 {
-	internal sealed partial class DeploySchema : DatabaseSchema
+	internal sealed class DeploySchema : DatabaseSchema
 	{
 		public DeploySchema() : this(Path.Combine(DataFolder, "Deploy.db"), DatabaseEncryptionMethod.None)
 		{
@@ -21,7 +21,7 @@ namespace QuabeNix.ZALVOTODeploy
 
 		internal static string DataFolder => Path.Combine(AppInfo.Entry.CompanyCommonAppDataFolder, "ZALVOTO Deploy");
 
-		public override IEnumerable<string> Statements => Tables.Concat(PackageTables);
+		public override IEnumerable<string> Statements => Tables;
 
 		// Statuses are the enums' numbers; dates are local 'yyyy-MM-dd HH:mm:ss' text.
 		static readonly string[] Tables =
@@ -44,6 +44,13 @@ namespace QuabeNix.ZALVOTODeploy
 			"CREATE TABLE IF NOT EXISTS Credentials (CredentialsId INTEGER PRIMARY KEY, UserName TEXT, Password TEXT, IsDefault BOOLEAN NOT NULL DEFAULT 0)",
 			"CREATE TABLE IF NOT EXISTS OsStats (OsStatId INTEGER PRIMARY KEY, Version TEXT NOT NULL, Architecture INTEGER NOT NULL, Type INTEGER NOT NULL, Count INTEGER NOT NULL DEFAULT 0, UNIQUE (Version, Architecture, Type))",
 			"CREATE TABLE IF NOT EXISTS UnusedFiles (UnusedFileId INTEGER PRIMARY KEY, Path TEXT NOT NULL)",
+			"CREATE TABLE IF NOT EXISTS Packages (PackageId INTEGER PRIMARY KEY, Name TEXT NOT NULL, Path TEXT, PackageDefinitionId INTEGER, LibraryPackageId INTEGER, LibraryPackageVersionId INTEGER, IsAutoDownload INTEGER NOT NULL DEFAULT 0)",
+			"CREATE TABLE IF NOT EXISTS PackageDefinitions (PackageDefinitionId INTEGER PRIMARY KEY, Timeout INTEGER, CopyMode INTEGER NOT NULL DEFAULT 0, ScanAfterDeployment INTEGER NOT NULL DEFAULT 0, InventoryScanProfileId INTEGER, RunAs INTEGER, HasBeenModified INTEGER NOT NULL DEFAULT 0)",
+			"CREATE TABLE IF NOT EXISTS PackageSteps (PackageStepId INTEGER PRIMARY KEY, PackageDefinitionId INTEGER NOT NULL, Position INTEGER NOT NULL DEFAULT 0, Type TEXT NOT NULL DEFAULT 'Install', Title TEXT, FilePath TEXT, CommandText TEXT, TargetPackageDefinitionId INTEGER)",
+			"CREATE TABLE IF NOT EXISTS PackageConditions (PackageConditionId INTEGER PRIMARY KEY, PackageDefinitionId INTEGER NOT NULL, ConditionMode INTEGER NOT NULL DEFAULT 0, InventoryCollectionId INTEGER)",
+			"CREATE TABLE IF NOT EXISTS LibraryPackages (LibraryPackageId INTEGER PRIMARY KEY, Name TEXT NOT NULL)",
+			"CREATE TABLE IF NOT EXISTS LibraryPackageVersions (LibraryPackageVersionId INTEGER PRIMARY KEY, LibraryPackageId INTEGER NOT NULL, Version TEXT, Released TEXT, DownloadUrl TEXT, PackageDefinitionId INTEGER, Created DATETIME)",
+			"CREATE TABLE IF NOT EXISTS ConsoleUsers (Name TEXT PRIMARY KEY COLLATE NOCASE, IsGroup INTEGER NOT NULL DEFAULT 0, Role TEXT)",
 		};
 	}
 

@@ -61,8 +61,7 @@ namespace QuabeNix.ZALVOTODeploy
 				Id = id, PackageId = packageId, PackageName = row.Get<string>("PackageName") ?? package?.Name, PackagePath = row.Get<string>("PackagePath") ?? package?.Path,
 				PackageDefinitionId = row.Get<PackageDefinitionId>("PackageDefinitionId") ?? package?.Definition?.Id,
 				ScheduleId = row.Get<ScheduleId>("ScheduleId"), UserId = row.Get<CredentialsId>("CredentialsId"), Status = row.Get<DeploymentStatus>("Status"),
-				Created = row.Get<DateTime>("Created"), Started = row.Get<DateTime?>("Started"), Ended = row.Get<DateTime?>("Ended"),
-				ScanAfterDeployment = row.Get<bool?>("ScanAfterDeployment"), InventoryScanProfileId = row.Get<InventoryScanProfileId>("InventoryScanProfileId"),
+				Created = row.Get<DateTime>("Created"), ScanAfterDeployment = row.Get<bool?>("ScanAfterDeployment"), InventoryScanProfileId = row.Get<InventoryScanProfileId>("InventoryScanProfileId"),
 				CopyMode = row.Get<CopyMode>("CopyMode"), IgnoreTargetFilters = row.Get<bool>("IgnoreTargetFilters"),
 				UseZALVOTOInventoryUser = row.Get<bool>("UseZALVOTOInventoryUser"), SendNotify = row.Get<bool>("SendNotify"),
 				OfflineStatusId = row.Get<int?>("OfflineStatusId"), Targets = DeploymentComputerDataManager.Current.OpenByDeployment(id).ToList()
@@ -109,16 +108,13 @@ namespace QuabeNix.ZALVOTODeploy
 
 		public bool GetSendNotify(DeploymentId id) => DeployDb.Value<bool>("select SendNotify from Deployments where DeploymentId = @0", id);
 
-		public void SaveRunning(SqliteConnection db, Deployment deployment)
-		{
+		public void SaveRunning(SqliteConnection db, Deployment deployment) =>
 			db.Execute("update Deployments set Status = @1 where DeploymentId = @0 and Status = @2", deployment.Id, DeploymentStatus.Running, DeploymentStatus.Queued);
-		}
 
 		public void SaveFinished(SqliteConnection db, Deployment deployment)
 		{
 			Finish(db, deployment.Id);
 			deployment.Status = db.QueryValue<DeploymentStatus>("select Status from Deployments where DeploymentId = @0", deployment.Id);
-			deployment.Ended = DateTime.Now;
 		}
 
 		// An aborting deployment ends Aborted; otherwise Failed if a computer failed, Aborted if one was aborted, else Successful.
@@ -241,8 +237,6 @@ namespace QuabeNix.ZALVOTODeploy
 
 	public sealed class DeploymentComputerStepDataManager : IDeploymentComputerStepDataManager
 	{
-		public static DeploymentComputerStepDataManager Current { get; } = new DeploymentComputerStepDataManager();
-
 		// Deletes the output files that no step row names any more.
 		public void CleanupOutputFiles()
 		{

@@ -15,6 +15,5 @@ namespace QuabeNix.ZALVOTODeploy
 	// The rows are read with the deployment or schedule that points at them (ScheduleDataManager.GetActualOfflineStatus).
 	public sealed class OfflineStatusDataManager : IOfflineStatusDataManager
 	{
-		public static OfflineStatusDataManager Current { get; } = new OfflineStatusDataManager();
 	}
 }

@@ -13,7 +13,6 @@ namespace QuabeNix.ZALVOTODeploy
 
 	internal static class DeployProtocolServer
 	{
-		// The console's protocol channel is not part of this project: the servers stay container singletons that only publish.
 		public static void Initialize(Container container)
 		{
 		}

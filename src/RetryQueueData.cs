@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.Serialization;
 using QuabeNix.Data;
 using QuabeNix.Data.SQLite;
 using QuabeNix.Runner;
@@ -10,7 +9,6 @@ using QuabeNix.ZALVOTODeploy.Packages;
 
 namespace QuabeNix.ZALVOTODeploy
 {
-	[Serializable]
 	public sealed class RetryQueuePackageId : TypedId
 	{
 		public RetryQueuePackageId(int value) : base(value)
@@ -18,7 +16,6 @@ namespace QuabeNix.ZALVOTODeploy
 		}
 	}
 
-	[Serializable]
 	public sealed class RetryQueueComputerId : TypedId
 	{
 		public RetryQueueComputerId(int value) : base(value)
@@ -57,13 +54,8 @@ namespace QuabeNix.ZALVOTODeploy
 	{
 		public static RetryQueueComputerDataManager Current { get; } = new RetryQueueComputerDataManager();
 
-		public bool HasDeployment(PackageId packageId, RetryQueueComputerId id)
-		{
-			RetryQueueComputer computer = RetryQueueComputer.Open(id);
-			return computer != null && packageId != null && DeployDb.Value<int>(
-				"select count(*) from DeploymentComputers c join Deployments d on d.DeploymentId = c.DeploymentId where d.PackageId = @0 and (c.Name = @1 or c.HostName = @1)",
-				packageId, computer.Name) > 0;
-		}
+		public bool HasDeployment(PackageId packageId, RetryQueueComputerId id) =>
+			RetryQueueComputer.Open(id) is RetryQueueComputer computer && RetryQueueComputer.GetLastDeployment(packageId, computer.Name) != null;
 	}
 
 	// A package to deploy again to a computer that was offline; it expires after DeploymentSettings.RetryQueueDays.
@@ -154,51 +146,31 @@ namespace QuabeNix.ZALVOTODeploy
 		public void Delete(RetryQueuePackageId id) => DeployDb.Execute("delete from RetryQueuePackages where RetryQueuePackageId = @0", id);
 	}
 
-	[Serializable]
 	public sealed class RetryQueueComputerMissingDeploymentException : Exception
 	{
 		public RetryQueueComputerMissingDeploymentException(Package package, string computerName)
 			: base($"No deployment of package {package?.Name} to {computerName} to retry")
 		{
 		}
-
-		RetryQueueComputerMissingDeploymentException(SerializationInfo info, StreamingContext context) : base(info, context)
-		{
-		}
 	}
 
-	[Serializable]
 	public sealed class RetryQueueMissingComputerException : Exception
 	{
 		public RetryQueueMissingComputerException(RetryQueueComputerId id) : base($"Retry computer {id} does not exist")
 		{
 		}
-
-		RetryQueueMissingComputerException(SerializationInfo info, StreamingContext context) : base(info, context)
-		{
-		}
 	}
 
-	[Serializable]
 	public sealed class RetryQueueMissingPackageException : Exception
 	{
 		public RetryQueueMissingPackageException(PackageId id) : base($"Package {id} of a retry does not exist")
 		{
 		}
-
-		RetryQueueMissingPackageException(SerializationInfo info, StreamingContext context) : base(info, context)
-		{
-		}
 	}
 
-	[Serializable]
 	public sealed class RetryQueueMissingPackageIdException : Exception
 	{
 		public RetryQueueMissingPackageIdException(RetryQueuePackageId id) : base($"Retry package {id} has no package")
-		{
-		}
-
-		RetryQueueMissingPackageIdException(SerializationInfo info, StreamingContext context) : base(info, context)
 		{
 		}
 	}

@@ -49,7 +49,6 @@ namespace QuabeNix.ZALVOTODeploy
 	public sealed class Schedule
 	{
 		public ScheduleId Id { get; set; }
-		public string Name { get; set; }
 		public bool IsEnabled { get; set; }
 		public Error LastError { get; set; }
 		public CredentialsId UserId { get; set; }
@@ -126,7 +125,7 @@ namespace QuabeNix.ZALVOTODeploy
 					var id = row.Get<ScheduleId>("ScheduleId");
 					return new Schedule
 					{
-						Id = id, Name = row.Get<string>("Name"), IsEnabled = row.Get<bool>("IsEnabled"), LastError = row.Get<Error>("LastError"), UserId = row.Get<CredentialsId>("CredentialsId"),
+						Id = id, IsEnabled = row.Get<bool>("IsEnabled"), LastError = row.Get<Error>("LastError"), UserId = row.Get<CredentialsId>("CredentialsId"),
 						ScheduleTriggers = new ScheduleItems<ScheduleTrigger>(db.QueryRows("select * from ScheduleTriggers where ScheduleId = @0", id).Select(CreateTrigger).ToList()),
 						Packages = new ScheduleItems<SchedulePackage>(db.QueryRows("select * from SchedulePackages where ScheduleId = @0", id)
 							.Select(item => new SchedulePackage { Id = item.Get<int>("SchedulePackageId"), PackageId = item.Get<PackageId>("PackageId") }).ToList()),

@@ -8,7 +8,7 @@ namespace QuabeNix.ZALVOTODeploy
 	}
 
 	// Equal by host name without case, so schedule targets intersect with online computers.
-	public sealed class TargetComputer : ITargetComputer, IEquatable<TargetComputer>
+	public sealed class TargetComputer : ITargetComputer
 	{
 		public TargetComputer(string hostName)
 		{
@@ -17,9 +17,7 @@ namespace QuabeNix.ZALVOTODeploy
 
 		public string Name { get; }
 
-		public bool Equals(TargetComputer other) => other != null && string.Equals(Name, other.Name, StringComparison.OrdinalIgnoreCase);
-		public override bool Equals(object obj) => Equals(obj as TargetComputer);
+		public override bool Equals(object obj) => obj is TargetComputer other && string.Equals(Name, other.Name, StringComparison.OrdinalIgnoreCase);
 		public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(Name);
-		public override string ToString() => Name;
 	}
 }

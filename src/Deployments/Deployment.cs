@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
 using QuabeNix.Authentication;
 using QuabeNix.Data;
 using QuabeNix.ZALVOTODeploy.Integration;
@@ -45,8 +44,6 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 		public CredentialsId UserId { get; set; }
 		public DeploymentStatus Status { get; set; } = DeploymentStatus.Queued;
 		public DateTime Created { get; set; } = DateTime.Now;
-		public DateTime? Started { get; set; }
-		public DateTime? Ended { get; set; }
 		public bool? ScanAfterDeployment { get; set; }
 		public InventoryScanProfileId InventoryScanProfileId { get; set; }
 		public CopyMode CopyMode { get; set; }
@@ -82,8 +79,6 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 		}
 
 		public DeploymentId DeploymentId { get; }
-		public int this[DeploymentComputerStatus status] => _counts[(int) status];
-		public int Total => _counts.Sum();
 
 		public override bool Equals(object obj) => obj is DeploymentComputerCounts other && other.DeploymentId == DeploymentId && other._counts.SequenceEqual(_counts);
 		public override int GetHashCode() => _counts.Aggregate(DeploymentId?.GetHashCode() ?? 0, (hash, count) => hash * 31 + count);
@@ -91,14 +86,9 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 		public static bool operator !=(DeploymentComputerCounts left, DeploymentComputerCounts right) => !Equals(left, right);
 	}
 
-	[Serializable]
 	public sealed class DeploymentThreadLockedUpException : Exception
 	{
 		public DeploymentThreadLockedUpException() : base("The deployment thread ran past its time limit and was aborted")
-		{
-		}
-
-		DeploymentThreadLockedUpException(SerializationInfo info, StreamingContext context) : base(info, context)
 		{
 		}
 	}
@@ -122,8 +112,5 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 		public static string Folder => Path.Combine(((SqliteDatabaseManager) DatabaseManager.Current).ConnectionString.DatabaseFile.DirectoryName, "Output");
 		public string FileName { get; }
 		public bool IsEmpty => FileName == null;
-
-		public override bool Equals(object obj) => obj is StepOutputFile other && other.FileName == FileName;
-		public override int GetHashCode() => FileName?.GetHashCode() ?? 0;
 	}
 }

@@ -6,7 +6,6 @@ using QuabeNix.Performance;
 using QuabeNix.ZALVOTODeploy.Deployments;
 using QuabeNix.ZALVOTODeploy.Packages;
 
-
 namespace QuabeNix.ZALVOTODeploy.Integration
 {
 	// {Computer} -> [{DeploymentId, PackageName, Status, ComputerStatus}]
@@ -75,12 +74,14 @@ namespace QuabeNix.ZALVOTODeploy.Integration
 	// The console users and groups this product knows, with their roles: ConsoleUsers(Name, IsGroup, Role).
 	public sealed class GetConsoleUserNames : IntegrationCommand
 	{
-		public override Transfer Execute(Transfer request) => TransferJson.From(DeployDb.Rows("select Name from ConsoleUsers where IsGroup = 0 order by Name").Select(row => row.Get<string>("Name")));
+		public override Transfer Execute(Transfer request) => Names(false);
+
+		internal static Transfer Names(bool groups) => TransferJson.From(DeployDb.Rows("select Name from ConsoleUsers where IsGroup = @0 order by Name", groups).Select(row => row.Get<string>("Name")));
 	}
 
 	public sealed class GetConsoleUserGroups : IntegrationCommand
 	{
-		public override Transfer Execute(Transfer request) => TransferJson.From(DeployDb.Rows("select Name from ConsoleUsers where IsGroup = 1 order by Name").Select(row => row.Get<string>("Name")));
+		public override Transfer Execute(Transfer request) => GetConsoleUserNames.Names(true);
 	}
 
 	// {Name, IsGroup, Role}; no role removes the user or group.

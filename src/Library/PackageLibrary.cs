@@ -24,7 +24,7 @@ namespace QuabeNix.ZALVOTODeploy.Library
 					definition.Steps.Add(new InstallStep { Title = row["Name"] + " " + row["Version"], FilePath = row["DownloadUrl"] as string });
 					PackageDefinitionDataManager.Current.Insert(db, definition);
 					db.Execute("update LibraryPackageVersions set PackageDefinitionId = @1 where LibraryPackageVersionId = @0",
-						TypedId.From<LibraryPackageVersionId>(row["LibraryPackageVersionId"]), definition.Id);
+						row.Get<LibraryPackageVersionId>("LibraryPackageVersionId"), definition.Id);
 					PackageDefinition.Inserted.Publish(definition);
 				}
 			}

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Xml.Linq;
 using QuabeNix.Data;
 using QuabeNix.Data.SQLite;
@@ -24,43 +25,28 @@ namespace QuabeNix.ZALVOTODeploy.Packages
 		[CanBeNull]
 		public static Package Open(PackageId id)
 		{
-			if (id == null) return null;
-			using (var db = DatabaseManager.Current.Connect())
+			DataRow row = DeployDb.Rows("select * from Packages where PackageId = @0", id).FirstOrDefault();
+			var definition = row == null ? null : PackageDefinition.Open(row.Get<PackageDefinitionId>("PackageDefinitionId"));
+			// Callers read Definition unchecked: a package whose definition is gone is gone.
+			return definition == null ? null : new Package
 			{
-				var rows = db.Query("select * from Packages where PackageId = @0", id).Rows;
-				if (rows.Count == 0) return null;
-				var row = rows[0];
-				var definition = PackageDefinition.Open(TypedId.From<PackageDefinitionId>(row["PackageDefinitionId"]));
-				// Callers read Definition unchecked: a package whose definition is gone is gone.
-				return definition == null ? null : new Package
-				{
-					Id = id, Name = row["Name"] as string, Path = row["Path"] as string ?? row["Name"] as string,
-					LibraryPackageVersionId = TypedId.From<LibraryPackageVersionId>(row["LibraryPackageVersionId"]),
-					Definition = definition,
-				};
-			}
+				Id = id, Name = row.Get<string>("Name"), Path = row.Get<string>("Path") ?? row.Get<string>("Name"),
+				LibraryPackageVersionId = row.Get<LibraryPackageVersionId>("LibraryPackageVersionId"), Definition = definition,
+			};
 		}
 
 		public static int GetCountLocal() => Count("LibraryPackageId is null");
 		public static int GetCountLibrary() => Count("LibraryPackageId is not null and IsAutoDownload = 0");
 		public static int GetCountAutoDownload() => Count("IsAutoDownload = 1");
 
-		static int Count(string where)
-		{
-			using (var db = DatabaseManager.Current.Connect())
-				return db.QueryValue<int>("select count(*) from Packages where " + where);
-		}
+		static int Count(string where) => DeployDb.Value<int>("select count(*) from Packages where " + where);
 	}
 
 	public sealed class PackageDataManager
 	{
 		public static PackageDataManager Current { get; } = new PackageDataManager();
 
-		public string GetPath(PackageId id)
-		{
-			using (var db = DatabaseManager.Current.Connect())
-				return db.QueryValue<string>("select coalesce(Path, Name) from Packages where PackageId = @0", id);
-		}
+		public string GetPath(PackageId id) => DeployDb.Value<string>("select coalesce(Path, Name) from Packages where PackageId = @0", id);
 
 		public PackageId Create(string name, string path, PackageDefinition definition)
 		{
@@ -82,46 +68,30 @@ namespace QuabeNix.ZALVOTODeploy.Packages
 
 		public PackageDefinition Open(PackageDefinitionId id)
 		{
-			if (id == null) return null;
-			using (var db = DatabaseManager.Current.Connect())
+			DataRow row = DeployDb.Rows("select * from PackageDefinitions where PackageDefinitionId = @0", id).FirstOrDefault();
+			if (row == null) return null;
+			var result = new PackageDefinition
 			{
-				var rows = db.Query("select * from PackageDefinitions where PackageDefinitionId = @0", id).Rows;
-				if (rows.Count == 0) return null;
-				var row = rows[0];
-				var result = new PackageDefinition
-				{
-					Id = id, Timeout = Int(row["Timeout"]), CopyMode = (CopyMode) Int(row["CopyMode"]),
-					ScanAfterDeployment = Int(row["ScanAfterDeployment"]) != 0, HasBeenModified = Int(row["HasBeenModified"]) != 0,
-					InventoryScanProfileId = TypedId.From<InventoryScanProfileId>(row["InventoryScanProfileId"]),
-					RunAs = row["RunAs"] is DBNull ? (RunAsUser?) null : (RunAsUser) Int(row["RunAs"]),
-				};
-				foreach (DataRow step in db.Query(StepQuery + "s.PackageDefinitionId = @0 order by s.Position, s.PackageStepId", id).Rows)
-					result.Steps.Add(CreateStep(step));
-				foreach (DataRow c in db.Query("select * from PackageConditions where PackageDefinitionId = @0 order by PackageConditionId", id).Rows)
-					result.Conditions.Add(new PackageCondition
-					{
-						ConditionMode = (CollectionConditionMode) Int(c["ConditionMode"]),
-						InventoryCollectionId = TypedId.From<ZALVOTOInventoryCollectionId>(c["InventoryCollectionId"]),
-					});
-				return result;
-			}
+				Id = id, Timeout = row.Get<int>("Timeout"), ActualCopyMode = row.Get<CopyMode>("CopyMode"),
+				ActualScanAfterDeployment = row.Get<bool>("ScanAfterDeployment"), HasBeenModified = row.Get<bool>("HasBeenModified"),
+				ActualInventoryScanProfileId = row.Get<InventoryScanProfileId>("InventoryScanProfileId"), RunAs = row.Get<RunAsUser?>("RunAs"),
+			};
+			result.Steps.AddRange(DeployDb.Rows(StepQuery + "s.PackageDefinitionId = @0 order by s.Position, s.PackageStepId", id).Select(CreateStep));
+			result.Conditions.AddRange(DeployDb.Rows("select * from PackageConditions where PackageDefinitionId = @0 order by PackageConditionId", id).Select(c => new PackageCondition
+			{
+				ConditionMode = c.Get<CollectionConditionMode>("ConditionMode"), InventoryCollectionId = c.Get<ZALVOTOInventoryCollectionId>("InventoryCollectionId"),
+			}));
+			return result;
 		}
 
 		public RunAsUser? GetRunAs(PackageDefinitionId id) => Open(id)?.RunAs;
 
-		internal PackageStep OpenStep(PackageStepId id)
-		{
-			using (var db = DatabaseManager.Current.Connect())
-			{
-				var rows = db.Query(StepQuery + "s.PackageStepId = @0", id).Rows;
-				return rows.Count == 0 ? null : CreateStep(rows[0]);
-			}
-		}
+		internal PackageStep OpenStep(PackageStepId id) => DeployDb.Rows(StepQuery + "s.PackageStepId = @0", id).Select(CreateStep).FirstOrDefault();
 
 		internal void Insert(SqliteConnection db, PackageDefinition d)
 		{
 			db.Insert("PackageDefinitions", "Timeout, CopyMode, ScanAfterDeployment, InventoryScanProfileId, RunAs, HasBeenModified",
-				d.Timeout, d.CopyMode, d.ScanAfterDeployment, d.InventoryScanProfileId, d.RunAs, d.HasBeenModified);
+				d.Timeout, d.ActualCopyMode, d.ActualScanAfterDeployment, d.ActualInventoryScanProfileId, d.RunAs, d.HasBeenModified);
 			d.Id = db.GetLastInsertId<PackageDefinitionId>();
 			var position = 0;
 			foreach (PackageStep s in d.Steps)
@@ -135,20 +105,17 @@ namespace QuabeNix.ZALVOTODeploy.Packages
 
 		static PackageStep CreateStep(DataRow row)
 		{
-			var type = row["Type"] as string;
+			var type = row.Get<string>("Type");
 			PackageStep step = type == "Command" ? new PackageStep() : type == "NestedPackage" ? new NestedPackageStep
 			{
-				TargetPackageDefinitionId = TypedId.From<PackageDefinitionId>(row["TargetPackageDefinitionId"]),
-				TargetPackageId = TypedId.From<PackageId>(row["TargetPackageId"]),
+				TargetPackageDefinitionId = row.Get<PackageDefinitionId>("TargetPackageDefinitionId"), TargetPackageId = row.Get<PackageId>("TargetPackageId"),
 			} : new InstallStep();
-			step.Id = TypedId.From<PackageStepId>(row["PackageStepId"]);
-			step.Title = row["Title"] as string;
-			step.FilePath = row["FilePath"] as string;
-			step.CommandText = row["CommandText"] as string;
+			step.Id = row.Get<PackageStepId>("PackageStepId");
+			step.Title = row.Get<string>("Title");
+			step.FilePath = row.Get<string>("FilePath");
+			step.CommandText = row.Get<string>("CommandText");
 			return step;
 		}
-
-		internal static int Int(object value) => value == null || value is DBNull ? 0 : Convert.ToInt32(value);
 	}
 
 	public sealed class PackageServer
@@ -172,10 +139,10 @@ namespace QuabeNix.ZALVOTODeploy.Packages
 				{
 					if (!isRunning()) return;
 					if (row["Created"] is DateTime created && created + delay > DateTime.Now) continue;
-					var packageId = TypedId.From<PackageId>(row["PackageId"]);
-					var versionId = TypedId.From<LibraryPackageVersionId>(row["LibraryPackageVersionId"]);
+					var packageId = row.Get<PackageId>("PackageId");
+					var versionId = row.Get<LibraryPackageVersionId>("LibraryPackageVersionId");
 					db.Execute("update Packages set LibraryPackageVersionId = @1, PackageDefinitionId = coalesce(@2, PackageDefinitionId) where PackageId = @0",
-						packageId, versionId, TypedId.From<PackageDefinitionId>(row["PackageDefinitionId"]));
+						packageId, versionId, row.Get<PackageDefinitionId>("PackageDefinitionId"));
 					Log.Current.Debug("Approved library version {0} for package {1}", versionId, packageId);
 				}
 			}

@@ -44,18 +44,15 @@ namespace QuabeNix.ZALVOTODeploy.Packages
 
 		[Streamable] public PackageDefinitionId Id { get; set; }
 		[Streamable] public int Timeout { get; set; }
-		[Streamable] public CopyMode CopyMode { get; set; }
-		[Streamable] public bool ScanAfterDeployment { get; set; }
-		[Streamable] public InventoryScanProfileId InventoryScanProfileId { get; set; }
+		[Streamable] public CopyMode ActualCopyMode { get; set; }
+		[Streamable] public bool ActualScanAfterDeployment { get; set; }
+		[Streamable] public InventoryScanProfileId ActualInventoryScanProfileId { get; set; }
 		[Streamable] public RunAsUser? RunAs { get; set; }
 		[Streamable] public bool HasBeenModified { get; set; }
 		[Streamable] public List<IConvertiblePackageStep> Steps { get; set; } = new List<IConvertiblePackageStep>();
 		[Streamable] public List<PackageCondition> Conditions { get; set; } = new List<PackageCondition>();
 
 		public int ActualTimeout => Timeout > 0 ? Timeout : DefaultTimeout;
-		public CopyMode ActualCopyMode => CopyMode;
-		public bool ActualScanAfterDeployment => ScanAfterDeployment;
-		public InventoryScanProfileId ActualInventoryScanProfileId => InventoryScanProfileId;
 
 		[CanBeNull] public static PackageDefinition Open(PackageDefinitionId id) => PackageDefinitionDataManager.Current.Open(id);
 
@@ -63,9 +60,9 @@ namespace QuabeNix.ZALVOTODeploy.Packages
 		public void UpdateFrom(PackageDefinition source)
 		{
 			Timeout = source.Timeout;
-			CopyMode = source.CopyMode;
-			ScanAfterDeployment = source.ScanAfterDeployment;
-			InventoryScanProfileId = source.InventoryScanProfileId;
+			ActualCopyMode = source.ActualCopyMode;
+			ActualScanAfterDeployment = source.ActualScanAfterDeployment;
+			ActualInventoryScanProfileId = source.ActualInventoryScanProfileId;
 			RunAs = source.RunAs;
 			Steps = source.Steps;
 			Conditions = source.Conditions;

@@ -39,9 +39,9 @@ namespace QuabeNix.ZALVOTODeploy
 	{
 		public static string TargetServiceName { get; } = "ZALVOTODeployTarget";
 		public int CleanupDays { get => Get(30); set => Set(value); }
-		public int MaxStepOutputSize { get => Get(1024 * 1024); set => Set(value); }
+		public int MaxStepOutputSize => Get(1024 * 1024);
 		public TimeSpan WaitForWakeOnline { get => Get(TimeSpan.FromMinutes(5)); set => Set(value); }
-		public int RetryQueueDays { get => Get(7); set => Set(value); }
+		public int RetryQueueDays => Get(7);
 	}
 
 	public sealed class PerformanceSettings : SettingsBase<PerformanceSettings>
@@ -49,7 +49,7 @@ namespace QuabeNix.ZALVOTODeploy
 		public static SettingProperty ActualCopyModeProperty { get; } = new SettingProperty("ActualCopyMode");
 		public int MaxDeploymentThreads { get => Get(10); set => Set(value); }
 		public int MaxServerThreads { get => Get(100); set => Set(value); }
-		public int BandwidthLimitPercent { get => Get(100); set => Set(value); }
+		public int BandwidthLimitPercent => Get(100);
 	}
 
 	public sealed class RepositorySettings : SettingsBase<RepositorySettings>
@@ -71,7 +71,7 @@ namespace QuabeNix.ZALVOTODeploy
 		public string ActualPath => Path.IsEmpty() ? DefaultPath : Path;
 		public string ExpandedPath => Environment.ExpandEnvironmentVariables(ActualPath);
 		public DateTime? Created { get => Get<DateTime?>(null); set => Set(value); }
-		public bool EnableUnusedFilesWarning { get => Get(true); set => Set(value); }
+		public bool EnableUnusedFilesWarning => Get(true);
 		public bool IsUnusedFilesTest { get => Get(false); set => Set(value); }
 
 		// Every setter writes its row at once, so there is nothing left to save.
