@@ -82,16 +82,14 @@ namespace QuabeNix.Integration
 		public string PendingFile => Path.Combine(Folder, "DeployWithAgentRequest.db");
 		public bool IsRunning => !_exited.IsSet;
 
-		private static Exception Try(Action action)
+		private static void Try(Action action)
 		{
 			try
 			{
 				action();
-				return null;
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				return ex;
 			}
 		}
 

@@ -17,17 +17,14 @@ namespace QuabeNix.Authentication
 
 	public sealed class Credentials
 	{
-		public Credentials(string userName, string password, CredentialsId id = null)
+		public Credentials(string userName, string password)
 		{
-			Id = id;
 			UserName = userName;
 			Password = new NetworkCredential("", password ?? "").SecurePassword;
 		}
 
-		public CredentialsId Id { get; }
 		public string UserName { get; }
 		public SecureString Password { get; }
-		public override string ToString() => UserName;
 	}
 
 	public sealed class CredentialsServer
@@ -46,8 +43,8 @@ namespace QuabeNix.Authentication
 			}
 			using (var db = DatabaseManager.Current.Connect())
 			{
-				DataRowCollection rows = db.Query("select CredentialsId, UserName, Password from Credentials where " + where + " order by CredentialsId limit 1", args).Rows;
-				return rows.Count == 0 ? null : new Credentials(rows[0]["UserName"] as string, rows[0]["Password"] as string, TypedId.From<CredentialsId>(rows[0]["CredentialsId"]));
+				DataRowCollection rows = db.Query("select UserName, Password from Credentials where " + where + " order by CredentialsId limit 1", args).Rows;
+				return rows.Count == 0 ? null : new Credentials(rows[0]["UserName"] as string, rows[0]["Password"] as string);
 			}
 		}
 	}

@@ -55,10 +55,6 @@ namespace QuabeNix.Integration
 
 	public abstract class ZALVOTOSiblingInstallation : ISiblingInstallation
 	{
-		private sealed class NoFeatures : ISiblingFeatures
-		{
-		}
-
 		protected ZALVOTOSiblingInstallation()
 		{
 			SiblingInventory.Current.StartDropFolder();
@@ -66,14 +62,14 @@ namespace QuabeNix.Integration
 
 		public static ZALVOTOSiblingInstallation Current { get; protected set; }
 
-		public virtual bool IsInstalled => SiblingInventory.Current.IsInstalled;
-		public virtual bool IsEnterpriseMode => IsInstalled && string.Equals(SiblingInventory.Current.Mode, "Enterprise", StringComparison.OrdinalIgnoreCase);
-		public virtual bool IsNotFreeMode => IsInstalled && !string.Equals(SiblingInventory.Current.Mode, "Free", StringComparison.OrdinalIgnoreCase);
-		public virtual bool IsCompatibleMode => IsInstalled && SiblingInventory.Current.IsCompatible;
-		public virtual Version Version => SiblingInventory.Current.Version;
-		public virtual ISiblingFeatures Features { get; } = new NoFeatures();
+		public bool IsInstalled => SiblingInventory.Current.IsInstalled;
+		public bool IsEnterpriseMode => IsInstalled && string.Equals(SiblingInventory.Current.Mode, "Enterprise", StringComparison.OrdinalIgnoreCase);
+		public bool IsNotFreeMode => IsInstalled && !string.Equals(SiblingInventory.Current.Mode, "Free", StringComparison.OrdinalIgnoreCase);
+		public bool IsCompatibleMode => IsInstalled && SiblingInventory.Current.IsCompatible;
+		public Version Version => SiblingInventory.Current.Version;
+		public abstract ISiblingFeatures Features { get; }
 
-		public virtual Transfer Execute(string command, Transfer request) => SiblingInventory.Current.Execute(command, request);
+		public Transfer Execute(string command, Transfer request) => SiblingInventory.Current.Execute(command, request);
 	}
 
 	public static class AppDomainIntegration

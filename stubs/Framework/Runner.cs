@@ -13,18 +13,12 @@ namespace QuabeNix.Runner
 {
 	public enum RunAsUser
 	{
-		LocalSystem = 0,
-		DeployUser = 1,
-		LoggedOnUser = 2
 	}
 
 	// Numbers shared with DeploymentComputerStatus; 0 = not reported.
 	public enum RunnerStage
 	{
-		None = 0,
 		Pending = 1,
-		BlockedByScheduler = 2,
-		Waking = 3,
 		Running = 4,
 		Successful = 5,
 		Failed = 6,
@@ -71,7 +65,6 @@ namespace QuabeNix.Runner
 	public interface ITestResult
 	{
 		bool IsPassed { get; }
-		string TestName { get; }
 		string Message { get; }
 	}
 
@@ -192,18 +185,16 @@ namespace QuabeNix.Runner
 
 	public sealed class TestResult : ITestResult
 	{
-		TestResult(bool passed, string testName, string message)
+		TestResult(bool passed, string message)
 		{
 			IsPassed = passed;
-			TestName = testName;
 			Message = message;
 		}
 
 		public bool IsPassed { get; }
-		public string TestName { get; }
 		public string Message { get; }
-		public static ITestResult Passed() => new TestResult(true, null, null);
-		public static ITestResult Failed(string testName, string message) => new TestResult(false, testName, message);
+		public static ITestResult Passed() => new TestResult(true, null);
+		public static ITestResult Failed(string testName, string message) => new TestResult(false, message);
 	}
 
 	public sealed class SkipStepCondition : ICondition
@@ -324,8 +315,7 @@ namespace QuabeNix.Runner
 		[Streamable] public ConditionCollection Conditions { get; } = new ConditionCollection();
 		public List<IStep> Steps => _steps;
 
-		protected virtual IRunnerStatus CreateStatus(IRunner runner) => new RunnerStatus();
-		internal IRunnerStatus CreateStatusFor(IRunner runner) => CreateStatus(runner);
+		protected internal virtual IRunnerStatus CreateStatus(IRunner runner) => new RunnerStatus();
 		public IRunner CreateRunner() => new RunnerStandIn(this);
 
 		[Streamable]
@@ -335,15 +325,10 @@ namespace QuabeNix.Runner
 			{
 			}
 
-			[Streamable] public bool CopyToTarget { get; private set; }
 			[Streamable] public int BandwidthThrottlePercent { get; private set; } = 100;
 			[Streamable] public int MaxOutputSize { get; set; }
 
-			public void Set(bool copyToTarget, int bandwidthPercent)
-			{
-				CopyToTarget = copyToTarget;
-				BandwidthThrottlePercent = bandwidthPercent;
-			}
+			public void Set(bool copyToTarget, int bandwidthPercent) => BandwidthThrottlePercent = bandwidthPercent;
 		}
 
 		[Streamable]
@@ -355,13 +340,11 @@ namespace QuabeNix.Runner
 
 			[Streamable] public string LocalShareName { get; private set; } = "ADMIN$";
 			[Streamable] public string SubFolder { get; private set; } = "ZALVOTODeployRunner";
-			[Streamable] public string LocalPath { get; private set; } = "%SystemRoot%";
 
 			public void Set(string localShareName, string subFolder, string localPath)
 			{
 				LocalShareName = localShareName;
 				SubFolder = subFolder;
-				LocalPath = localPath;
 			}
 		}
 
@@ -375,13 +358,8 @@ namespace QuabeNix.Runner
 			[Streamable] public RunAsUser? RunAs { get; set; }
 			[Streamable] public string UserName { get; private set; }
 			[Streamable] public string Password { get; private set; }
-			[Streamable] public bool UseLegacySmbAuth { get; private set; }
 
-			public void SetCredentials(Credentials credentials, bool useLegacySmbAuth)
-			{
-				SetCredentials(credentials?.UserName, credentials?.Password?.ToUnsecureString());
-				UseLegacySmbAuth = useLegacySmbAuth;
-			}
+			public void SetCredentials(Credentials credentials, bool useLegacySmbAuth) => SetCredentials(credentials?.UserName, credentials?.Password?.ToUnsecureString());
 
 			public void SetCredentials(string userName, string password)
 			{

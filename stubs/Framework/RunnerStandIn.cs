@@ -19,7 +19,7 @@ namespace QuabeNix.Runner
 		public RunnerStandIn(RunnerConfig config)
 		{
 			Config = config;
-			IRunnerStatus status = config.CreateStatusFor(this);
+			IRunnerStatus status = config.CreateStatus(this);
 			_status = status as RunnerStatus;
 			if (_status == null)
 			{
@@ -30,7 +30,7 @@ namespace QuabeNix.Runner
 
 		public RunnerConfig Config { get; }
 		IRunnerConfig IRunner.Config => Config;
-		public string ExecPath => $@"\\{Config.ResolvedHostName}\{Config.TargetPaths.LocalShareName}\{Config.TargetPaths.SubFolder}";
+		public string ExecPath => null;
 		public ITargetInfo TargetInfo { get; private set; } = new RunnerTargetInfo();
 		public IOperatingSystemInfo TargetOsInfo => TargetInfo.OperatingSystem;
 
@@ -38,7 +38,7 @@ namespace QuabeNix.Runner
 		{
 			lock (_sync)
 			{
-				if (_snapshot == null || _snapshotRevision != _status.Revision)
+				if (_snapshotRevision != _status.Revision)
 				{
 					_snapshot = _status.Copy();
 					_snapshotRevision = _status.Revision;

@@ -11,14 +11,14 @@ namespace QuabeNix.ScheduleTriggers
 
 	public sealed class TimeTrigger : ScheduleTrigger
 	{
-		public TimeTrigger(DateTime startTime = default, TimeSpan? repeatInterval = null)
+		public TimeTrigger(DateTime startTime, TimeSpan? repeatInterval)
 		{
 			StartTime = startTime;
 			RepeatInterval = repeatInterval;
 		}
 
-		public DateTime StartTime { get; set; }
-		public TimeSpan? RepeatInterval { get; set; }
+		public DateTime StartTime { get; }
+		public TimeSpan? RepeatInterval { get; }
 
 		public override DateTime? GetNextRunTime(DateTime from)
 		{
@@ -38,14 +38,14 @@ namespace QuabeNix.ScheduleTriggers
 	// Runs when a target comes online, inside an optional time-of-day window (an end before the start spans midnight).
 	public sealed class HeartbeatTrigger : ScheduleTrigger
 	{
-		public HeartbeatTrigger(TimeSpan? windowStart = null, TimeSpan? windowEnd = null)
+		public HeartbeatTrigger(TimeSpan? windowStart, TimeSpan? windowEnd)
 		{
 			WindowStart = windowStart;
 			WindowEnd = windowEnd;
 		}
 
-		public TimeSpan? WindowStart { get; set; }
-		public TimeSpan? WindowEnd { get; set; }
+		public TimeSpan? WindowStart { get; }
+		public TimeSpan? WindowEnd { get; }
 
 		public bool IsRunTimeAllowed(DateTime time)
 		{

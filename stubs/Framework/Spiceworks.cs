@@ -44,9 +44,8 @@ namespace QuabeNix.Spiceworks
 
 		internal static List<DataRow> Rows(string sql)
 		{
-			using (var db = FrameworkTables.Connect(GroupsTable))
+			using (var db = FrameworkTables.Connect(GroupsTable, ComputersTable))
 			{
-				db.Execute("CREATE TABLE IF NOT EXISTS " + ComputersTable);
 				return db.Query(sql).Rows.Cast<DataRow>().ToList();
 			}
 		}
@@ -63,9 +62,8 @@ namespace QuabeNix.Spiceworks
 		// A full refresh drops the groups the server no longer has; a group whose computers could not be read keeps its old ones.
 		private static void Refresh(IEnumerable<SpiceworksGroup> groups, Dictionary<SpiceworksCollectionId, List<SpiceworksComputer>> computers, bool full)
 		{
-			using (var db = FrameworkTables.Connect(GroupsTable))
+			using (var db = FrameworkTables.Connect(GroupsTable, ComputersTable))
 			{
-				db.Execute("CREATE TABLE IF NOT EXISTS " + ComputersTable);
 				using (var transaction = db.BeginTransaction())
 				{
 					if (full)

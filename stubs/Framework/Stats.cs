@@ -25,10 +25,13 @@ namespace QuabeNix.Stats
 	// The framework's own tables live in the product database and are created on first use.
 	internal static class FrameworkTables
 	{
-		public static SqliteConnection Connect(string table)
+		public static SqliteConnection Connect(params string[] tables)
 		{
 			var db = DatabaseManager.Current.Connect();
-			db.Execute("CREATE TABLE IF NOT EXISTS " + table);
+			foreach (string table in tables)
+			{
+				db.Execute("CREATE TABLE IF NOT EXISTS " + table);
+			}
 			return db;
 		}
 

@@ -1,7 +1,6 @@
 // Stand-in for the framework's custom and system variables, kept in CustomVariables/SystemVariables tables.
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Linq;
 using QuabeNix.Data;
 using QuabeNix.Serialization;
@@ -48,16 +47,15 @@ namespace QuabeNix.Variables
 		// $(Name) from the system then the custom variables, then %ENV% references.
 		public static string Expand(string text)
 		{
-			if (text.IsEmpty() || !text.Contains("$("))
+			if (text?.Contains("$(") == true)
 			{
-				return text == null ? null : Environment.ExpandEnvironmentVariables(text);
+				var values = _System.SystemVariableServer.Current.OpenAll().Select(v => (v.Name, v.Value)).Concat(CustomVariableServer.Current.OpenAll().Select(v => (v.Name, v.Value)));
+				foreach (var (name, value) in values)
+				{
+					text = text.Replace("$(" + name + ")", value ?? "");
+				}
 			}
-			var values = _System.SystemVariableServer.Current.OpenAll().Select(v => (v.Name, v.Value)).Concat(CustomVariableServer.Current.OpenAll().Select(v => (v.Name, v.Value)));
-			foreach (var (name, value) in values)
-			{
-				text = text.Replace("$(" + name + ")", value ?? "");
-			}
-			return Environment.ExpandEnvironmentVariables(text);
+			return text == null ? null : Environment.ExpandEnvironmentVariables(text);
 		}
 	}
 }

@@ -7,9 +7,7 @@ namespace QuabeNix
 	{
 		public enum ResourceType
 		{
-			Any = 0,
-			Disk = 1,
-			Print = 2
+			Any
 		}
 
 		public enum Win32Error
