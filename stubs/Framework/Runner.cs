@@ -13,6 +13,9 @@ namespace QuabeNix.Runner
 {
 	public enum RunAsUser
 	{
+		LocalSystem,
+		DeployUser,
+		LoggedOnUser
 	}
 
 	// Numbers shared with DeploymentComputerStatus; 0 = not reported.

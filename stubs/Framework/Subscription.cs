@@ -10,8 +10,8 @@ namespace QuabeNix.Subscription
 	{
 		public static SubscriptionServer Current { get; } = new SubscriptionServer();
 
-		// A missing file is the service being unreachable. "PackageVersionId=<id>" picks the element of that version
-		// (an Id or PackageVersionId attribute or child element), which carries its DownloadUrl.
+		// A missing file is the service being unreachable. "PackageVersionId=<id>" picks the element of that version:
+		// one with a DownloadUrl and that id as an Id or PackageVersionId attribute or child element.
 		public XElement GetXml(string name, string query)
 		{
 			string file = Path.Combine(AppInfo.Entry.CompanyCommonAppDataFolder, "Subscription", name + ".xml");
@@ -26,7 +26,7 @@ namespace QuabeNix.Subscription
 			{
 				return root;
 			}
-			bool IsVersion(XElement e) => new[] { "Id", "PackageVersionId" }.Any(key => (string) e.Attribute(key) == versionId || (string) e.Element(key) == versionId);
+			bool IsVersion(XElement e) => e.Element("DownloadUrl") != null && new[] { "Id", "PackageVersionId" }.Any(key => (string) e.Attribute(key) == versionId || (string) e.Element(key) == versionId);
 			return root.Descendants().FirstOrDefault(IsVersion) ?? throw new InvalidOperationException($"Package version {versionId} is not in the subscription");
 		}
 	}
