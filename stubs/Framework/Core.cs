@@ -1,6 +1,5 @@
 // Stand-in for the framework's core types (QuabeNix root namespace): app info, errors, program registry, helpers.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
@@ -19,7 +18,7 @@ namespace QuabeNix
 	{
 		public const bool IsDebug = false;
 		public static bool IsQAMode => Environment.GetEnvironmentVariable("QUABENIX_QA") == "1";
-		public static bool IsTesting { get; set; }
+		public static bool IsTesting { get; }
 		public static System.Diagnostics.Process Process => System.Diagnostics.Process.GetCurrentProcess();
 
 		public static class Entry
@@ -142,7 +141,7 @@ namespace QuabeNix
 		}
 
 		public static IEnumerable<string> GetAllFiles(string path, Func<string, bool> filter) =>
-			Directory.Exists(path) ? Directory.GetFiles(path, "*", SearchOption.AllDirectories).Where(f => filter == null || filter(f)) : Enumerable.Empty<string>();
+			Directory.Exists(path) ? Directory.GetFiles(path, "*", SearchOption.AllDirectories) : new string[0];
 
 		static bool Try(Func<bool> action)
 		{
@@ -173,13 +172,8 @@ namespace QuabeNix
 
 	public class ProgramInfo : IProgramInfo
 	{
-		sealed class Registration
-		{
-			public Func<object, object> Factory;
-			public OnDemand<object> Instance;
-		}
-
-		readonly Dictionary<(Type, Type), List<Registration>> _registrations = new Dictionary<(Type, Type), List<Registration>>();
+		// A factory without an argument makes one instance, on first use.
+		readonly Dictionary<(Type, Type), List<Func<object, object>>> _registrations = new Dictionary<(Type, Type), List<Func<object, object>>>();
 
 		public ProgramInfo()
 		{
@@ -194,8 +188,8 @@ namespace QuabeNix
 
 		public static void Initialize<T>(bool isService) where T : ProgramInfo, new() => Current = new T();
 
-		public virtual ITracer Tracer { get; } = new NullTracer();
-		public virtual string ProductCode => GetType().Name;
+		public ITracer Tracer => null;
+		public string ProductCode => GetType().Name;
 
 		public void Register<TService, TImpl>() where TImpl : TService => Add(null, typeof(TService), _ => Activator.CreateInstance(typeof(TImpl), true), false);
 		public void Register<T>(Func<T> factory) => Add(null, typeof(T), _ => factory(), false);
@@ -205,18 +199,23 @@ namespace QuabeNix
 
 		void Add(Type arg, Type service, Func<object, object> factory, bool replace)
 		{
-			var registration = new Registration { Factory = factory, Instance = arg == null ? new OnDemand<object>(() => factory(null)) : null };
+			if (arg == null)
+			{
+				var create = factory;
+				var instance = new OnDemand<object>(() => create(null));
+				factory = _ => instance.Value;
+			}
 			lock (_registrations)
 			{
 				if (!_registrations.TryGetValue((arg, service), out var list) || replace)
 				{
-					_registrations[(arg, service)] = list = new List<Registration>();
+					_registrations[(arg, service)] = list = new List<Func<object, object>>();
 				}
-				list.Add(registration);
+				list.Add(factory);
 			}
 		}
 
-		List<Registration> Find(Type arg, Type service)
+		List<Func<object, object>> Find(Type arg, Type service)
 		{
 			lock (_registrations)
 			{
@@ -225,34 +224,16 @@ namespace QuabeNix
 					return list.ToList();
 				}
 			}
-			return new List<Registration>();
+			return new List<Func<object, object>>();
 		}
 
-		public T Resolve<T>()
-		{
-			var registration = Find(null, typeof(T)).LastOrDefault() ?? throw new InvalidOperationException($"Nothing registered for {typeof(T)}");
-			return (T) registration.Instance.Value;
-		}
-
-		public TResult Resolve<TArg, TResult>(TArg arg)
-		{
-			var registration = Find(typeof(TArg), typeof(TResult)).LastOrDefault() ?? throw new InvalidOperationException($"Nothing registered for {typeof(TArg)} -> {typeof(TResult)}");
-			return (TResult) registration.Factory(arg);
-		}
+		public T Resolve<T>() => (T) Resolve(typeof(T));
+		internal object Resolve(Type service) => (Find(null, service).LastOrDefault() ?? throw new InvalidOperationException($"Nothing registered for {service}"))(null);
+		public TResult Resolve<TArg, TResult>(TArg arg) => (TResult) (Find(typeof(TArg), typeof(TResult)).LastOrDefault() ?? throw new InvalidOperationException($"Nothing registered for {typeof(TArg)} -> {typeof(TResult)}"))(arg);
 
 		public IEnumerable<T> ResolveAll<T>() => Factories(typeof(T)).Select(f => (T) f()).ToList();
 
-		internal IEnumerable<Func<object>> Factories(Type service)
-		{
-			lock (_registrations)
-			{
-				return _registrations.TryGetValue((null, service), out var list) ? list.Select(r => (Func<object>) (() => r.Instance.Value)).ToList() : new List<Func<object>>();
-			}
-		}
-
-		sealed class NullTracer : ITracer
-		{
-		}
+		internal IEnumerable<Func<object>> Factories(Type service) => Find(null, service).Select(f => (Func<object>) (() => f(null))).ToList();
 	}
 
 	public class OnDemand<T>
@@ -318,10 +299,7 @@ namespace QuabeNix
 		public TempFile GetTempFileName(string extension, bool create)
 		{
 			var file = new TempFile(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + extension));
-			if (create)
-			{
-				File.WriteAllBytes(file.FullName, new byte[0]);
-			}
+			File.WriteAllBytes(file.FullName, new byte[0]);
 			return file;
 		}
 	}

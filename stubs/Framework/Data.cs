@@ -103,7 +103,6 @@ namespace QuabeNix.Data
 		}
 
 		public FileInfo DatabaseFile { get; }
-		public override string ToString() => DatabaseFile.FullName;
 	}
 
 	public static class Encryption
@@ -146,14 +145,6 @@ namespace QuabeNix.Data
 
 	public class InstanceChangedEventArgs<T, TId>
 	{
-		public InstanceChangedEventArgs(TId id, T instance)
-		{
-			Id = id;
-			Instance = instance;
-		}
-
-		public TId Id { get; }
-		public T Instance { get; }
 	}
 
 	[Serializable, TypeConverter(typeof(TypedIdConverter))]
@@ -251,8 +242,6 @@ namespace QuabeNix.Data
 			}
 		}
 
-		public static T To<T>(object value) => (T) To(value, typeof(T));
-
 		public static object To(object value, Type type)
 		{
 			var target = Nullable.GetUnderlyingType(type) ?? type;
@@ -320,18 +309,15 @@ namespace QuabeNix.Data
 		}
 
 		public string Name { get; }
-		public override string ToString() => Name;
 	}
 
 	public sealed class Setting
 	{
 		public Setting(string name)
 		{
-			Name = name;
 			Property = new SettingProperty(name);
 		}
 
-		public string Name { get; }
 		public SettingProperty Property { get; }
 	}
 
@@ -341,8 +327,6 @@ namespace QuabeNix.Data
 
 		public static T Current => Instance.Value;
 		public PropertyChangedPublisher PropertyChanged { get; } = new PropertyChangedPublisher();
-
-		public static SettingProperty Property(string name) => new SettingProperty(name);
 
 		// Read from the Settings table on every get, so a row a tester changes is seen at once.
 		protected TV Get<TV>(TV defaultValue, [CallerMemberName] string name = null)

@@ -1,6 +1,7 @@
 // Stand-in for the framework's SQLite access, over Mono.Data.Sqlite with positional @0, @1 ... parameters.
 using System;
 using System.Data;
+using System.Linq;
 using Sql = Mono.Data.Sqlite;
 
 namespace QuabeNix.Data.SQLite
@@ -12,9 +13,6 @@ namespace QuabeNix.Data.SQLite
 
 	public interface ISqliteConnection : IDisposable
 	{
-		int Execute(string sql, params object[] args);
-		DataTable Query(string sql, params object[] args);
-		T QueryValue<T>(string sql, params object[] args);
 		bool QueryBoolean(string sql, params object[] args);
 	}
 
@@ -49,15 +47,8 @@ namespace QuabeNix.Data.SQLite
 			}
 		}
 
-		public void Insert(string table, string columns, params object[] values)
-		{
-			var parameters = new string[values.Length];
-			for (var i = 0; i < values.Length; i++)
-			{
-				parameters[i] = "@" + i;
-			}
-			Execute($"INSERT INTO {table}({columns}) VALUES({string.Join(", ", parameters)})", values);
-		}
+		public void Insert(string table, string columns, params object[] values) =>
+			Execute($"INSERT INTO {table}({columns}) VALUES({string.Join(", ", values.Select((v, i) => "@" + i))})", values);
 
 		public T GetLastInsertId<T>() => QueryValue<T>("SELECT last_insert_rowid()");
 

@@ -11,15 +11,14 @@ namespace QuabeNix.Diagnostics
 
 	public sealed class EventId
 	{
+		readonly string _text;
+
 		public EventId(int id, string name)
 		{
-			Id = id;
-			Name = name;
+			_text = $"{name}({id})";
 		}
 
-		public int Id { get; }
-		public string Name { get; }
-		public override string ToString() => $"{Name}({Id})";
+		public override string ToString() => _text;
 	}
 
 	public static class CommonEventIds
@@ -67,16 +66,12 @@ namespace QuabeNix.Diagnostics
 			set => _fileName = value;
 		}
 
-		public void Error(Exception exception) => Write("ERROR", null, null, exception);
-		public void Error(Exception exception, string message) => Write("ERROR", null, message, exception);
+		public void Error(Exception exception, string message = null) => Write("ERROR", null, message, exception);
 		public void Error(EventId id, string message) => Write("ERROR", id, message, null);
-		public void Warning(Exception exception) => Write("WARN", null, null, exception);
-		public void Warning(Exception exception, string message) => Write("WARN", null, message, exception);
+		public void Warning(Exception exception, string message = null) => Write("WARN", null, message, exception);
 		public void Warning(EventId id, string message) => Write("WARN", id, message, null);
 		public void Info(string message) => Write("INFO", null, message, null);
-		public void Debug(Exception exception) => Write("DEBUG", null, null, exception);
-		public void Debug(Exception exception, string message) => Write("DEBUG", null, message, exception);
-		public void Debug(EventId id, string message) => Write("DEBUG", id, message, null);
+		public void Debug(Exception exception, string message = null) => Write("DEBUG", null, message, exception);
 		public void Debug(EventId id, string format, params object[] args) => Write("DEBUG", id, Format(format, args), null);
 		public void Debug(string format, params object[] args) => Write("DEBUG", null, Format(format, args), null);
 		public void Ignore(Exception exception) => Write("IGNORE", null, null, exception);

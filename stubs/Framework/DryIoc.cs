@@ -22,14 +22,7 @@ namespace DryIoc
 
 	public class Container
 	{
-		sealed class Registration
-		{
-			public Type Implementation;
-			public bool Singleton;
-			public object Instance;
-		}
-
-		readonly Dictionary<Type, List<Registration>> _registrations = new Dictionary<Type, List<Registration>>();
+		readonly Dictionary<Type, List<Func<object>>> _registrations = new Dictionary<Type, List<Func<object>>>();
 		readonly Dictionary<Type, object> _singletons = new Dictionary<Type, object>();
 		readonly object _lock = new object();
 
@@ -42,79 +35,55 @@ namespace DryIoc
 			{
 				if (!_registrations.TryGetValue(service, out var list))
 				{
-					_registrations[service] = list = new List<Registration>();
+					_registrations[service] = list = new List<Func<object>>();
 				}
-				list.Add(new Registration { Implementation = implementation, Singleton = reuse == Reuse.Singleton });
-			}
-		}
-
-		public bool IsRegistered<TService>()
-		{
-			lock (_lock)
-			{
-				return _registrations.ContainsKey(typeof(TService));
+				list.Add(reuse == Reuse.Singleton ? () => Singleton(implementation) : (Func<object>) (() => Construct(implementation)));
 			}
 		}
 
 		public TService Resolve<TService>() => (TService) Resolve(typeof(TService));
-		public IEnumerable<TService> ResolveMany<TService>() => Factories(typeof(TService)).Select(f => (TService) f()).ToList();
-		internal IEnumerable<Func<object>> Factories(Type service) => All(service).Select(r => (Func<object>) (() => Create(r))).ToList();
 
-		List<Registration> All(Type service)
+		internal List<Func<object>> Factories(Type service)
 		{
 			lock (_lock)
 			{
-				return _registrations.TryGetValue(service, out var list) ? list.ToList() : new List<Registration>();
+				return _registrations.TryGetValue(service, out var list) ? list.ToList() : new List<Func<object>>();
 			}
 		}
 
-		public object Resolve(Type service)
+		object Resolve(Type service)
 		{
-			var registration = All(service).LastOrDefault();
-			if (registration != null)
+			var factories = Factories(service);
+			if (factories.Count > 0)
 			{
-				return Create(registration);
+				return factories.Last()();
 			}
 			if (service.IsInterface || service.IsAbstract)
 			{
 				// Not in the container: the program-wide registry may know it.
-				var info = ProgramInfo.Current ?? throw new InvalidOperationException($"Nothing registered for {service}");
-				try
-				{
-					return typeof(IProgramInfo).GetMethod(nameof(IProgramInfo.Resolve), Type.EmptyTypes).MakeGenericMethod(service).Invoke(info, null);
-				}
-				catch (TargetInvocationException e)
-				{
-					e.InnerException.Rethrow();
-					throw;
-				}
+				return ((ProgramInfo) ProgramInfo.Current ?? throw new InvalidOperationException($"Nothing registered for {service}")).Resolve(service);
 			}
 			return Construct(service);
 		}
 
-		object Create(Registration registration)
+		object Singleton(Type type)
 		{
-			if (!registration.Singleton)
-			{
-				return Construct(registration.Implementation);
-			}
-			var type = registration.Implementation;
 			lock (_lock)
 			{
-				if (registration.Instance != null || _singletons.TryGetValue(type, out registration.Instance))
+				if (_singletons.TryGetValue(type, out var instance))
 				{
-					return registration.Instance;
+					return instance;
 				}
 			}
 			// One object per implementation type; a class with a static Current is that same object.
-			var instance = Current(type) ?? Construct(type);
+			var created = Current(type) ?? Construct(type);
 			lock (_lock)
 			{
 				if (!_singletons.TryGetValue(type, out var existing))
 				{
-					_singletons[type] = existing = instance;
+					_singletons[type] = existing = created;
 				}
-				return registration.Instance = existing;
+				return existing;
 			}
 		}
 

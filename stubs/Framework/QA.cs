@@ -25,12 +25,7 @@ namespace QuabeNix.QA
 
 		protected QAApplication(string productCode, QAApplicationModuleType moduleType)
 		{
-			ProductCode = productCode;
-			ModuleType = moduleType;
 		}
-
-		public string ProductCode { get; }
-		public QAApplicationModuleType ModuleType { get; }
 
 		public void StartListening()
 		{

@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using System.Text;
 using Newtonsoft.Json;
@@ -63,11 +62,6 @@ namespace QuabeNix.Serialization
 
 	public class Streamer
 	{
-		[ThreadStatic] static object _context;
-
-		// The object handed to SetContext, for streamed types that need it while they are read.
-		public static object Context => _context;
-
 		static readonly JsonSerializerSettings Settings = new JsonSerializerSettings
 		{
 			TypeNameHandling = TypeNameHandling.Auto,
@@ -91,24 +85,8 @@ namespace QuabeNix.Serialization
 			return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(data), Settings);
 		}
 
-		public IDisposable SetContext(object context)
-		{
-			var previous = _context;
-			_context = context;
-			return new Restore(() => _context = previous);
-		}
-
-		sealed class Restore : IDisposable
-		{
-			readonly Action _action;
-
-			public Restore(Action action)
-			{
-				_action = action;
-			}
-
-			public void Dispose() => _action();
-		}
+		// No type streamed here reads a context; `using (null)` is a no-op.
+		public IDisposable SetContext(object context) => null;
 	}
 
 	// Writes public settable members plus every [Streamable] member of the type and its bases, private ones and

@@ -1,7 +1,6 @@
 // Stand-in for the framework's product server: start sequence, thread host and command-line run loop.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using System.Threading;
 using DryIoc;
@@ -26,8 +25,6 @@ namespace QuabeNix.Server
 		{
 			_schema = schema;
 		}
-
-		public Container Container { get; private set; }
 
 		protected virtual void InitializeDatabase() => DatabaseManager.Initialize(_schema);
 
@@ -59,11 +56,11 @@ namespace QuabeNix.Server
 			{
 				Log.Current.Info($"Starting {GetType().Name} (data folder {AppInfo.Entry.CompanyCommonAppDataFolder})");
 				InitializeDatabase();
-				var container = Container = new Container();
+				var container = new Container();
 				RegisterServices(container);
 				AbortUnfinishedWork(container);
 				InitializeProtocolServer(container);
-				var factories = container.Factories(typeof(ServiceThread)).ToList();
+				var factories = container.Factories(typeof(ServiceThread));
 				if (ProgramInfo.Current is ProgramInfo info)
 				{
 					factories.AddRange(info.Factories(typeof(ServiceThread)));

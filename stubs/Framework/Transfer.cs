@@ -80,13 +80,12 @@ namespace QuabeNix.Data
 		readonly string _typeName;
 		readonly Dictionary<string, Transfer> _items = new Dictionary<string, Transfer>();
 
-		public TransferMap(string typeName = null)
+		public TransferMap(string typeName)
 		{
 			_typeName = typeName;
 		}
 
 		public override string TypeName => _typeName;
-		public IEnumerable<string> Keys => _items.Keys;
 		public override IEnumerable<Transfer> ListItems => _items.Values;
 		public override Transfer this[string key] => _items.TryGetValue(key, out var value) ? value : null;
 		public override void Add(string key, object value, bool flag = false) => _items[key] = From(value);
@@ -111,13 +110,12 @@ namespace QuabeNix.Data
 	{
 		readonly List<Transfer> _items;
 
-		public TransferList(IEnumerable<Transfer> items = null)
+		public TransferList(IEnumerable<Transfer> items)
 		{
-			_items = items?.ToList() ?? new List<Transfer>();
+			_items = items.ToList();
 		}
 
 		public override IEnumerable<Transfer> ListItems => _items;
-		public void Add(object value) => _items.Add(From(value));
 		internal override JToken ToJson() => new JArray(_items.Select(i => i.ToJson()));
 	}
 
@@ -160,13 +158,10 @@ namespace QuabeNix.Data
 	{
 		public static TransferFormatJson Json { get; } = new TransferFormatJson();
 		public abstract Transfer ParseOrDefault(string text);
-		public abstract string Format(Transfer transfer);
 	}
 
 	public sealed class TransferFormatJson : TransferFormat
 	{
-		public override string Format(Transfer transfer) => transfer.AsJson;
-
 		public override Transfer ParseOrDefault(string text)
 		{
 			try
