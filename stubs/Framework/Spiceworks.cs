@@ -69,11 +69,14 @@ namespace QuabeNix.Spiceworks
 					if (full)
 					{
 						db.Execute("delete from SpiceworksGroups");
-						db.Execute("delete from SpiceworksComputers where SpiceworksCollectionId not in (" + string.Join(",", groups.Select(group => group.Id.Value).DefaultIfEmpty(-1)) + ")");
 					}
 					foreach (SpiceworksGroup group in groups)
 					{
 						db.Execute("insert or replace into SpiceworksGroups(SpiceworksCollectionId, Name) values (@0, @1)", group.Id, group.Name);
+					}
+					if (full)
+					{
+						db.Execute("delete from SpiceworksComputers where SpiceworksCollectionId not in (select SpiceworksCollectionId from SpiceworksGroups)");
 					}
 					foreach (var pair in computers)
 					{
