@@ -123,7 +123,8 @@ namespace QuabeNix.ZALVOTODeploy.Packages
 		public static PackageServer Current { get; } = new PackageServer();
 
 		// Moves each auto-download package to the newest version of the library package it follows,
-		// at once, after the delay since the version appeared, or never (manual), by the approval mode.
+		// at once, after the delay since the version appeared, or never (manual), by the approval mode; a version
+		// whose definition is not made yet waits for a later pass.
 		public void AutoDownloadApproval(Func<bool> isRunning)
 		{
 			var settings = AutoDeployDefaultSettings.Current;
@@ -134,14 +135,14 @@ namespace QuabeNix.ZALVOTODeploy.Packages
 				var rows = db.Query(@"select p.PackageId, v.LibraryPackageVersionId, v.PackageDefinitionId, v.Created from Packages p
 					join LibraryPackageVersions v on v.LibraryPackageVersionId = (select LibraryPackageVersionId from LibraryPackageVersions
 						where LibraryPackageId = p.LibraryPackageId order by Released desc, LibraryPackageVersionId desc limit 1)
-					where p.IsAutoDownload = 1 and v.LibraryPackageVersionId is not p.LibraryPackageVersionId").Rows;
+					where p.IsAutoDownload = 1 and v.LibraryPackageVersionId is not p.LibraryPackageVersionId and v.PackageDefinitionId is not null").Rows;
 				foreach (DataRow row in rows)
 				{
 					if (!isRunning()) return;
 					if (row["Created"] is DateTime created && created + delay > DateTime.Now) continue;
 					var packageId = row.Get<PackageId>("PackageId");
 					var versionId = row.Get<LibraryPackageVersionId>("LibraryPackageVersionId");
-					db.Execute("update Packages set LibraryPackageVersionId = @1, PackageDefinitionId = coalesce(@2, PackageDefinitionId) where PackageId = @0",
+					db.Execute("update Packages set LibraryPackageVersionId = @1, PackageDefinitionId = @2 where PackageId = @0",
 						packageId, versionId, row.Get<PackageDefinitionId>("PackageDefinitionId"));
 					Log.Current.Debug("Approved library version {0} for package {1}", versionId, packageId);
 				}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using QuabeNix.Data;
+using QuabeNix.Diagnostics;
 using QuabeNix.Runner;
 using QuabeNix.Serialization;
 using QuabeNix.ZALVOTODeploy.Integration;
@@ -78,18 +79,33 @@ namespace QuabeNix.ZALVOTODeploy.Packages
 	}
 
 	// The server's tester of a collection condition, registered by DeployProgramInfo as the ICondition made from
-	// an ICollectionCondition (an agent registers its own). The server's conditions are not told the target,
-	// so an enabled one fails rather than guess.
+	// an ICollectionCondition (an agent registers its own): asks the inventory whether the target is a member.
 	[Streamable]
 	public sealed class ServerCollectionCondition : ICondition
 	{
 		[UsedImplicitly] ServerCollectionCondition() { }
-		public ServerCollectionCondition(ICollectionCondition condition) => Mode = condition.ConditionMode;
+		public ServerCollectionCondition(ICollectionCondition condition) => (Mode, CollectionId) = (condition.ConditionMode, condition.InventoryCollectionId);
 		[Streamable] CollectionConditionMode Mode { get; set; }
+		[Streamable] ZALVOTOInventoryCollectionId CollectionId { get; set; }
 		public bool IsEnabled => Mode != CollectionConditionMode.DisableCondition;
 		public bool RequiresTarget => true;
-		public ITestResult Test(ITargetInfo target) =>
-			TestResult.Failed(DeployAppStrings.Condition_Display_Collection_Membership, "Collection membership is checked only by an agent");
+
+		public ITestResult Test(ITargetInfo target)
+		{
+			try
+			{
+				bool memberOf = ZALVOTOInventoryInstallation.Send("GetComputerIsMemberOfCollection", new { CollectionId = CollectionId?.Value, target.HostName })?.BoolValue
+					?? throw new InvalidOperationException("ZALVOTO Inventory is not installed");
+				return memberOf == (Mode == CollectionConditionMode.OnlyDeployWhenMembershipIs) ? TestResult.Passed()
+					: TestResult.Failed(DeployAppStrings.Condition_Display_Collection_Membership, $"{target.HostName} is {(memberOf ? "" : "not ")}member of the Inventory collection");
+			}
+			catch (Exception ex)
+			{
+				ex = ex.StripWrapperExceptions();
+				Log.Current.Warning(ex);
+				return TestResult.Failed("Unable to Verify Collection Membership Condition", ex.Message);
+			}
+		}
 	}
 
 	// A plain PackageStep is a command step.
@@ -119,7 +135,7 @@ namespace QuabeNix.ZALVOTODeploy.Packages
 		[Streamable] public PackageDefinitionId TargetPackageDefinitionId { get; set; }
 		[Streamable] public PackageId TargetPackageId { get; set; }
 
-		public IEnumerable<IConvertiblePackageStep> GetNestedSteps() => Program.Info.Resolve<IPackageDefinitionRepository>().Open(TargetPackageDefinitionId).Steps;
+		public IEnumerable<IConvertiblePackageStep> GetNestedSteps() => Program.Info.Resolve<IPackageDefinitionRepository>().Open(TargetPackageDefinitionId)?.Steps;
 		public override IStep GetRunnerStep() => new NestedPackageRunnerStep(this);
 	}
 

@@ -36,11 +36,6 @@ namespace QuabeNix.Data
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(schema.DatabasePath)));
 			var manager = new SqliteDatabaseManager(schema);
-			using (var db = manager.Connect())
-			{
-				// WAL lets the service threads read while one of them writes.
-				db.Execute("PRAGMA journal_mode=WAL");
-			}
 			manager.UpdateSchema();
 			Current = manager;
 		}
@@ -79,7 +74,7 @@ namespace QuabeNix.Data
 		{
 			using (var db = Connect())
 			{
-				db.Execute("PRAGMA wal_checkpoint(TRUNCATE)");
+				db.Execute("VACUUM");
 			}
 		}
 	}

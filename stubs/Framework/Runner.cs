@@ -81,6 +81,7 @@ namespace QuabeNix.Runner
 	public interface ITargetInfo
 	{
 		IOperatingSystemInfo OperatingSystem { get; }
+		string HostName { get; }
 		void UpdateFrom(ITargetInfo source);
 	}
 

@@ -85,7 +85,7 @@ namespace QuabeNix.Runner
 				{
 					throw new HostNotResolvedException(Config.ResolvedHostName);
 				}
-				TargetInfo = new RunnerTargetInfo { OperatingSystem = OperatingSystemInfo.Local };
+				TargetInfo = new RunnerTargetInfo { OperatingSystem = OperatingSystemInfo.Local, HostName = Config.ResolvedHostName };
 				TestConditions(Config.Conditions.TargetConditions, started);
 				WalkSteps(started);
 				Change(_status.FinishSuccess);
@@ -315,7 +315,13 @@ namespace QuabeNix.Runner
 	public sealed class RunnerTargetInfo : ITargetInfo
 	{
 		[Streamable] public IOperatingSystemInfo OperatingSystem { get; internal set; }
-		public void UpdateFrom(ITargetInfo source) => OperatingSystem = source?.OperatingSystem ?? OperatingSystem;
+		[Streamable] public string HostName { get; internal set; }
+
+		public void UpdateFrom(ITargetInfo source)
+		{
+			OperatingSystem = source?.OperatingSystem ?? OperatingSystem;
+			HostName = source?.HostName ?? HostName;
+		}
 	}
 
 	[Streamable]

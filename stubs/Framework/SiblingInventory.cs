@@ -95,6 +95,9 @@ namespace QuabeNix.Integration
 				return Json(users);
 			case "WakeComputer":
 				return Json(state.Computers.Any(c => SameHost(c.HostName, request["Computer"]?.StringValue)));
+			case "GetComputerIsMemberOfCollection":
+				List<string> members = state.Collections.GetValue(request["CollectionId"]?.StringValue ?? "") ?? new List<string>();
+				return Json(members.Any(member => SameHost(member, request["HostName"]?.StringValue)));
 			case "DeployWithAgent":
 				byte[] message = IntegrationServer.Current.DecryptFromSibling(request["Data"].BinaryValue);
 				AgentHost.For(request["HostName"].StringValue).Send(new TransferBinary(message));
@@ -105,16 +108,14 @@ namespace QuabeNix.Integration
 			}
 		}
 
-		// What the agent on hostName asks the sibling while it runs a deployment.
+		// What the agent on hostName asks the sibling while it runs a deployment: membership is asked of its own computer.
 		public Transfer ExecuteForAgent(string hostName, string command, Transfer data)
 		{
-			if (command != "GetComputerIsMemberOfCollection")
+			if (command == "GetComputerIsMemberOfCollection")
 			{
-				return Execute(command, data);
+				data.Add("HostName", hostName);
 			}
-			LogRequest(command, hostName + " " + data?.AsJson);
-			List<string> members = (Read() ?? new State()).Collections.GetValue(data["CollectionId"].StringValue ?? "") ?? new List<string>();
-			return Json(members.Any(member => SameHost(member, hostName)));
+			return Execute(command, data);
 		}
 
 		private void LogRequest(string command, string text)

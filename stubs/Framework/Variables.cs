@@ -1,6 +1,7 @@
 // Stand-in for the framework's custom and system variables, kept in CustomVariables/SystemVariables tables.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using QuabeNix.Data;
 using QuabeNix.Serialization;
@@ -82,7 +83,7 @@ namespace QuabeNix.Variables._System
 	{
 		public static SystemVariableServer Current { get; } = new SystemVariableServer();
 
-		// Repository is always there (id 0): the repository path from the product's settings unless a row overrides it.
+		// Repository is always there (id 0): the product's repository path (its default folder when unset) unless a row overrides it.
 		public IEnumerable<SystemVariable> OpenAll()
 		{
 			var rows = FrameworkTables.Rows("SystemVariables(SystemVariableId INTEGER PRIMARY KEY, Name TEXT NOT NULL UNIQUE, Value TEXT)", "select * from SystemVariables")
@@ -90,7 +91,8 @@ namespace QuabeNix.Variables._System
 			if (!rows.Any(v => v.Name == "Repository"))
 			{
 				string path = DatabaseManager.Current?.ReadSetting("RepositorySettings.Path");
-				rows.Insert(0, new SystemVariable { Id = new SystemVariableId(0), Name = "Repository", Value = path == null ? "" : Environment.ExpandEnvironmentVariables(path) });
+				path = path.IsEmpty() ? Path.Combine(AppInfo.Entry.CompanyCommonAppDataFolder, "ZALVOTO Deploy", "Repository") : path;
+				rows.Insert(0, new SystemVariable { Id = new SystemVariableId(0), Name = "Repository", Value = Environment.ExpandEnvironmentVariables(path) });
 			}
 			return rows;
 		}

@@ -43,6 +43,11 @@ namespace ZALVOTODeploy.Tests
 				settings.ApprovalMode = AutoDeployApprovalMode.Immediate;
 				TestData.RunPass(approval);
 				Assert.Equal(approved(13), package());
+
+				// A version whose definition is not made yet is left for a later pass.
+				DeployDb.Execute("insert into LibraryPackageVersions (LibraryPackageVersionId, LibraryPackageId, Released) values (14, 1, '2025-06-01')");
+				TestData.RunPass(approval);
+				Assert.Equal(approved(13), package());
 			}
 			finally
 			{

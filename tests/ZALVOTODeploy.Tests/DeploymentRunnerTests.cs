@@ -1,10 +1,12 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using QuabeNix;
 using QuabeNix.Runner;
 using QuabeNix.ZALVOTODeploy;
 using QuabeNix.ZALVOTODeploy.Deployments;
+using QuabeNix.ZALVOTODeploy.Integration;
 using QuabeNix.ZALVOTODeploy.Packages;
 using Xunit;
 
@@ -79,19 +81,29 @@ namespace ZALVOTODeploy.Tests
 		}
 
 		[Fact]
-		public void EnterpriseRunsFromTheStartStepAndTestsPackageConditions()
+		public void EnterpriseRunsFromTheStartStepAndTestsCollectionConditions()
 		{
-			TestData.NewDataFolder();
-			DeployDb.Execute(Packages + "; insert into PackageConditions (PackageDefinitionId, ConditionMode) values (2, 1)");
+			var folder = TestData.NewDataFolder();
+			Directory.CreateDirectory(Path.Combine(folder, "ZALVOTO Inventory"));
+			File.WriteAllText(Path.Combine(folder, "ZALVOTO Inventory", "Inventory.json"), @"{""Collections"":{""5"":[""localhost""]}}");
+			ZALVOTOInventoryInstallation.Initialize();
+			// Package 3 (not for members of collection 5): a nested step whose definition is gone, then a command.
+			DeployDb.Execute(Packages + @"; insert into PackageConditions (PackageDefinitionId, ConditionMode, InventoryCollectionId) values (2, 1, 5), (3, 2, 5);
+				insert into PackageDefinitions (PackageDefinitionId) values (3); insert into Packages (PackageId, Name, PackageDefinitionId) values (3, 'Gone', 3);
+				insert into PackageSteps (PackageStepId, PackageDefinitionId, Type, Title, TargetPackageDefinitionId) values (5, 3, 'NestedPackage', 'Gone', 9), (6, 3, 'Command', 'After', null)");
 			Queue(1, 1, "localhost");
-			Queue(2, 2, "127.0.0.2");
+			Queue(2, 2, "localhost", "127.0.0.2");
+			Queue(3, 3, "127.0.0.1", "localhost");
 			DeployDb.Execute("update DeploymentComputers set StartStepId = 2 where DeploymentId = 1");
 			using (TestData.Enterprise())
 			{
-				Run(Runners(1, 2));
+				Run(Runners(1, 2, 3));
 			}
-			Assert.Equal("1,Install,False,Skipped;2,Command,True,;3,Nested,True,;3.1,Inner,True,", Rows("select Number, Title, StepRan, Note from DeploymentComputerSteps"));
-			Assert.Equal("5,4;6,5", Rows(Statuses));
+			Assert.Equal("1,1,Install,False,Skipped;1,2,Command,True,;1,3,Nested,True,;1,3.1,Inner,True,;2,1,Inner,True,;4,1,Gone,True,;4,2,After,True,",
+				Rows("select DeploymentComputerId, Number, Title, StepRan, Note from DeploymentComputerSteps order by 1, 2"));
+			Assert.Equal("5,4;5,5;6,5;5,5;6,5", Rows(Statuses));
+			Assert.Contains("127.0.0.2 is not member of the Inventory collection", DeployDb.Value<string>("select Error from DeploymentComputers where DeploymentComputerId = 3"));
+			Assert.Contains("localhost is member of the Inventory collection", DeployDb.Value<string>("select Error from DeploymentComputers where DeploymentComputerId = 5"));
 		}
 
 		[Fact]

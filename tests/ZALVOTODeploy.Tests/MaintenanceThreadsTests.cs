@@ -33,14 +33,14 @@ namespace ZALVOTODeploy.Tests
 		}
 
 		[Fact]
-		public void CleanupDeletesOldDeploymentsAndUnreferencedOutputFiles()
+		public void CleanupDeletesOldDeploymentsAndUnreferencedOutputFilesAndCompactsTheDatabase()
 		{
 			var output = Path.Combine(TestData.NewDataFolder(), "ZALVOTO Deploy", "Output");
 			Directory.CreateDirectory(output);
 			foreach (var name in new[] { "old.txt", "new.txt", "orphan.txt" })
 				File.WriteAllText(Path.Combine(output, name), name);
 			DeployDb.Execute("insert into Deployments (DeploymentId, PackageId, Status, Created) values (1, 1, 4, @0), (2, 1, 5, @1)", DateTime.Now.AddDays(-40), DateTime.Now.AddDays(-5));
-			DeployDb.Execute("insert into DeploymentComputers (DeploymentComputerId, DeploymentId, Name) values (1, 1, 'a'), (2, 2, 'b')");
+			DeployDb.Execute("insert into DeploymentComputers (DeploymentComputerId, DeploymentId, Name, Error) values (1, 1, 'a', hex(randomblob(100000))), (2, 2, 'b', null)");
 			DeployDb.Execute("insert into DeploymentComputerSteps (DeploymentComputerId, OutputFile) values (1, 'old.txt'), (2, 'new.txt')");
 			WithServer(() =>
 			{
@@ -51,6 +51,10 @@ namespace ZALVOTODeploy.Tests
 
 				DeploymentSettings.Current.CleanupDays = 30;
 				Pass<DeploymentCleanup>();
+				// The database cleanup gives the deleted rows' pages back.
+				Assert.NotEqual(0, DeployDb.Value<int>("pragma freelist_count"));
+				Pass<DatabaseCleanupThread>();
+				Assert.Equal(0, DeployDb.Value<int>("pragma freelist_count"));
 			});
 			Assert.Equal("222", DeployDb.Value<string>("select (select group_concat(DeploymentId) from Deployments) || (select group_concat(DeploymentId) from DeploymentComputers) || (select group_concat(DeploymentComputerId) from DeploymentComputerSteps)"));
 			Assert.Equal(new[] { "new.txt" }, Directory.GetFiles(output).Select(Path.GetFileName));

@@ -10,10 +10,10 @@ namespace ZALVOTODeploy.Tests
 		public void UnusedFilesAreReportedAtFirstPassAndAgainOnlyWhenRequested()
 		{
 			var folder = TestData.NewDataFolder();
-			var repo = Directory.CreateDirectory(Path.Combine(folder, "repo", "app")).Parent.FullName;
+			// No Path setting: the default repository, which $(Repository) names too.
+			var repo = Directory.CreateDirectory(Path.Combine(folder, "ZALVOTO Deploy", "Repository", "app")).Parent.FullName;
 			File.WriteAllText(Path.Combine(repo, "app", "setup.msi"), "x");
 			File.WriteAllText(Path.Combine(repo, "old.txt"), "x");
-			RepositorySettings.Current.Path = repo;
 			DeployDb.Execute("insert into PackageSteps (PackageDefinitionId, Type, FilePath) values (1, 'Install', '$(Repository)/app/setup.msi')");
 			var thread = new RepositoryTestThread();
 			try
