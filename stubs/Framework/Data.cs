@@ -159,8 +159,6 @@ namespace QuabeNix.Data
 		public static bool operator ==(TypedId a, TypedId b) => a is null ? b is null : a.Equals(b);
 		public static bool operator !=(TypedId a, TypedId b) => !(a == b);
 
-		public static T From<T>(object dbValue) where T : TypedId => (T) Create(typeof(T), dbValue);
-
 		internal static TypedId Create(Type type, object value) => value == null || value is DBNull || value as string == ""
 			? null : (TypedId) Activator.CreateInstance(type, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { Convert.ToInt32(value, CultureInfo.InvariantCulture) }, null);
 	}
