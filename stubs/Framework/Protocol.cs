@@ -8,10 +8,10 @@ namespace QuabeNix.Protocol
 {
 	public static class ConsoleUser
 	{
-		// No directory to resolve accounts against here: the stored names are only normalized.
+		// No directory to resolve accounts against here: the stored names (the product's ConsoleUsers table) are only normalized.
 		public static void UpdateUserNames()
 		{
-			using (var db = FrameworkTables.Connect("ConsoleUsers(Name TEXT PRIMARY KEY COLLATE NOCASE, IsGroup INTEGER NOT NULL DEFAULT 0, Role TEXT)"))
+			using (var db = FrameworkTables.Connect())
 			{
 				db.Execute("update or ignore ConsoleUsers set Name = trim(Name) where Name <> trim(Name)");
 			}
