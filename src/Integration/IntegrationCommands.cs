@@ -27,17 +27,7 @@ namespace QuabeNix.ZALVOTODeploy.Integration
 		public override Transfer Execute(Transfer request)
 		{
 			var definition = new PackageDefinition();
-			foreach (var item in request["Steps"]?.ListItems ?? Enumerable.Empty<Transfer>())
-			{
-				var type = item["Type"]?.StringValue;
-				PackageStep step = type == "Command" ? new PackageStep() : type == "NestedPackage"
-					? new NestedPackageStep { TargetPackageDefinitionId = new PackageDefinitionId(int.Parse(item["TargetPackageDefinitionId"].StringValue)) }
-					: (PackageStep) new InstallStep();
-				step.Title = item["Title"]?.StringValue;
-				step.FilePath = item["FilePath"]?.StringValue;
-				step.CommandText = item["CommandText"]?.StringValue;
-				definition.Steps.Add(step);
-			}
+			definition.Steps.AddRange((request["Steps"]?.ListItems ?? Enumerable.Empty<Transfer>()).Select(item => PackageDefinitionDataManager.CreateStep(name => item[name]?.StringValue)));
 			var name = request["Name"].StringValue;
 			return TransferJson.From(new { PackageId = PackageDataManager.Current.Create(name, request["Path"]?.StringValue ?? name, definition).Value });
 		}

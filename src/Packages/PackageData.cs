@@ -105,15 +105,24 @@ namespace QuabeNix.ZALVOTODeploy.Packages
 
 		static PackageStep CreateStep(DataRow row)
 		{
-			var type = row.Get<string>("Type");
+			PackageStep step = CreateStep(name => row.Get<object>(name));
+			step.Id = row.Get<PackageStepId>("PackageStepId");
+			if (step is NestedPackageStep nested) nested.TargetPackageId = row.Get<PackageId>("TargetPackageId");
+			return step;
+		}
+
+		// A step from its Type (Install, Command or NestedPackage) and its other fields by name, as a step row,
+		// a CreatePackage request or a package file's Step element holds them.
+		internal static PackageStep CreateStep(Func<string, object> field)
+		{
+			var type = field("Type") as string;
 			PackageStep step = type == "Command" ? new PackageStep() : type == "NestedPackage" ? new NestedPackageStep
 			{
-				TargetPackageDefinitionId = row.Get<PackageDefinitionId>("TargetPackageDefinitionId"), TargetPackageId = row.Get<PackageId>("TargetPackageId"),
+				TargetPackageDefinitionId = (PackageDefinitionId) DbValue.To(field("TargetPackageDefinitionId"), typeof(PackageDefinitionId)),
 			} : new InstallStep();
-			step.Id = row.Get<PackageStepId>("PackageStepId");
-			step.Title = row.Get<string>("Title");
-			step.FilePath = row.Get<string>("FilePath");
-			step.CommandText = row.Get<string>("CommandText");
+			step.Title = field("Title") as string;
+			step.FilePath = field("FilePath") as string;
+			step.CommandText = field("CommandText") as string;
 			return step;
 		}
 	}
@@ -171,14 +180,7 @@ namespace QuabeNix.ZALVOTODeploy.Packages
 		{
 			if (package == null) yield break;
 			var definition = new PackageDefinition { Timeout = (int?) package.Attribute("Timeout") ?? 0 };
-			foreach (var s in package.Elements("Step"))
-			{
-				var step = (string) s.Attribute("Type") == "Command" ? new PackageStep() : new InstallStep();
-				step.Title = (string) s.Attribute("Title");
-				step.FilePath = (string) s.Attribute("FilePath");
-				step.CommandText = (string) s.Attribute("CommandText");
-				definition.Steps.Add(step);
-			}
+			definition.Steps.AddRange(package.Elements("Step").Select(s => PackageDefinitionDataManager.CreateStep(name => (string) s.Attribute(name))));
 			var name = (string) package.Attribute("Name");
 			yield return new Package { Name = name, Path = name, Definition = definition };
 		}
