@@ -1,4 +1,5 @@
 using System.Net;
+using QuabeNix.NetLib;
 using QuabeNix.Runner;
 
 namespace QuabeNix.ZALVOTODeploy
@@ -9,17 +10,6 @@ namespace QuabeNix.ZALVOTODeploy
 	/// </summary>
 	internal sealed class TargetHostNameService : ITargetHostNameService
 	{
-		public (IPHostEntry HostEntry, TargetHostName HostName) Lookup(string hostName)
-		{
-			try
-			{
-				var entry = Dns.GetHostEntry(hostName);
-				return (entry, new TargetHostName(hostName));
-			}
-			catch (System.Exception)
-			{
-				return (new IPHostEntry { HostName = hostName, AddressList = new IPAddress[0], Aliases = new string[0] }, new TargetHostName(hostName));
-			}
-		}
+		public (IPHostEntry HostEntry, TargetHostName HostName) Lookup(string hostName) => (HostProbe.Resolve(hostName), new TargetHostName(hostName));
 	}
 }
