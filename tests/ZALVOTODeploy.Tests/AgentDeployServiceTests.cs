@@ -69,7 +69,7 @@ namespace ZALVOTODeploy.Tests
 			var statuses = new ConcurrentQueue<StatusMessage>();
 			Action<Transfer> record = reply =>
 			{
-				if (new Streamer().Deserialize<object>(IntegrationServer.Current.DecryptFromSibling(reply.BinaryValue)) is StatusMessage status)
+				if (!reply.IsMap && new Streamer().Deserialize<object>(IntegrationServer.Current.DecryptFromSibling(reply.BinaryValue)) is StatusMessage status)
 				{
 					statuses.Enqueue(status);
 				}
@@ -77,14 +77,20 @@ namespace ZALVOTODeploy.Tests
 			DeployResponseFromAgent.Response.Published += record;
 			// The agent's domain loads the test's step condition from beside the exe, not from a shadow copy.
 			AgentHost.ExecutablePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZALVOTODeploy.exe");
+			// The aborted run has no package, which the runner allows.
 			var runner = new RunningDeploymentOnBackgroundService(new DeploymentId(1), new RunnerConfig("localhost", "Agent", TimeSpan.FromMinutes(5)),
-				new Package { Name = "P", Path = "P", Definition = definition }, definition, null, AgentStatus.ReadyForInternalDeployments);
+				abort ? null : new Package { Name = "P", Path = "P", Definition = definition }, definition, null, AgentStatus.ReadyForInternalDeployments);
 			try
 			{
 				var process = Task.Run(() => runner.Process());
 				// A running status follows the first save of the pending file.
 				TestData.WaitFor(() => abort ? File.Exists(pending) : !statuses.IsEmpty, "the running agent", 60);
 				Assert.True(File.Exists(pending));
+				// Another deployment's external start notice is ignored.
+				var notice = new TransferMap("Started");
+				notice.Add("Id", Guid.NewGuid().ToString());
+				notice.Add("Started", DateTime.Now.ToString());
+				DeployResponseFromAgent.Response.Publish(notice);
 				if (abort)
 				{
 					runner.Cancel();

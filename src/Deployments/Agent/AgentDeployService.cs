@@ -99,11 +99,11 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
 			{
 				Session = AppDomainIntegration.CreateResponseSession(MessageHandler);
 				PendingDeployWithAgentRequestFile = new FileInfo(AppDomain.CurrentDomain.GetData("PendingDeployWithAgentRequestFile").AsString());
-				AgentDatabaseFolder = GetAgentDatabaseFolder();
-				AgentDatabaseFile = GetAgentDatabaseFile();
-				LogManager.SetDebugLogFile(AgentDatabaseFolder.GetFileInfo("deploylog.db"));
-				CurrentAgentStatusFile = GetCurrentAgentStatusFile();
 			}
+			AgentDatabaseFolder = GetAgentDatabaseFolder();
+			AgentDatabaseFile = GetAgentDatabaseFile();
+			LogManager.SetDebugLogFile(AgentDatabaseFolder.GetFileInfo("deploylog.db"));
+			CurrentAgentStatusFile = GetCurrentAgentStatusFile();
 		}
 
 		private FileInfo AgentDatabaseFile { get; }

@@ -4,6 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using QuabeNix.Agent;
 using QuabeNix.Cloud;
@@ -225,6 +226,8 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
             }
         }
 
+        // Synchronized: the status trigger's timer thread and the run thread both call this.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void UpdateStatus()
         {
             var status = Runner.GetStatus();

@@ -28,10 +28,8 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
             Package = runner.Package;
             Config = runner.Config;
             PackageDefinition = runner.PackageDefinition;
-            // Package is dereferenced here, before the null check further down, so a null Package
-            // throws at this line and that check never takes effect.
-            PackageName = runner.Package.Path;
-            LibraryVersionId = runner.Package.LibraryPackageVersionId;
+            PackageName = runner.Package?.Path;
+            LibraryVersionId = runner.Package?.LibraryPackageVersionId;
             StartAtStepId = runner.StartAtStepId;
             // Both repositories are snapshots of every variable, taken when the message is built;
             // later server-side changes do not reach the agent.

@@ -203,6 +203,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
                     Responses.Enqueue(new ExternalAgentStartedMessage(deploymentId, startTime));
                     return;
                 }
+                return;
             }
              var bytes = input.BinaryValue.ToArray();
 
