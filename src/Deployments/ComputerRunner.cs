@@ -353,6 +353,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
             catch (Exception ex)
             {
                 Log.Current.Error(ex);
+                _currentStatus = CreateComputerRunnerStatus(DeploymentComputerStatus.Failed, ex);
             }
             finally
             {

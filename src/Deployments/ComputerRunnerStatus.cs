@@ -124,8 +124,8 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 				// Equals does not compare _errorStepId, but it is derived from _steps, so equal
 				// instances still hash alike.
 				var hashCode = (_errorStepId != null ? _errorStepId.GetHashCode() : 0);
-				// The list is hashed by reference while Equals compares steps by content.
-				hashCode = (hashCode * 397) ^ (_steps != null ? _steps.GetHashCode() : 0);
+				// Equals compares steps by content, so only their count is hashed.
+				hashCode = (hashCode * 397) ^ (_steps != null ? _steps.Count : 0);
 				hashCode = (hashCode * 397) ^ _finished.GetHashCode();
 
 				hashCode = (hashCode * 397) ^ (_computerId != null ? _computerId.GetHashCode() : 0);

@@ -102,14 +102,17 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 			if (onlyQueued)
 			{
 				DeploymentDataManager.Current.Abort(Deployment.Id, computersToAbort.Select(c => c.Id));
-				RemoveRunningCount();
+				var abortedRunning = computersToAbort.Where(_runningComputers.Contains).ToList();
+				RemoveRunningCount(abortedRunning.Count);
+				AllRunningHostNames.ExceptWith(abortedRunning.Select(item => item.ResolvedHostName));
+				_runningComputers.RemoveItems(abortedRunning);
 				_unfinishedComputers.RemoveItems(computersToAbort);
 				_wakingComputers.RemoveItems(computersToAbort);
 			}
 			else
 			{
 				DeploymentDataManager.Current.Abort(Deployment.Id);
-				RemoveRunningCount();
+				RemoveRunningCount(_runningComputers.Count);
 				AllRunningHostNames.ExceptWith(_runningComputers.Select(item => item.ResolvedHostName));
 				_unfinishedComputers.Clear();
 				_pendingFinished.Clear();
@@ -123,11 +126,11 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 				UpdateStatus();
 			}
 
-			void RemoveRunningCount()
+			void RemoveRunningCount(int count)
 			{
-				// Subtracts this runner's running count from the shared total and clamps at zero
+				// Subtracts the aborted running computers from the shared total and clamps at zero
 				// if it goes negative.
-				if (Interlocked.Add(ref _allRunningComputersTotal, -_runningComputers.Count) < 0)
+				if (Interlocked.Add(ref _allRunningComputersTotal, -count) < 0)
 				{
 					Interlocked.Exchange(ref _allRunningComputersTotal, 0);
 				}
@@ -323,9 +326,8 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 
 					// Mark this as pending finished so we don't set it to finished a second time.
 					_pendingFinished[computer] = cachedStatus;
-					_runningComputers.Remove(computer);
 					_wakingComputers.Remove(computer);
-					if (Interlocked.Decrement(ref _allRunningComputersTotal) < 0)
+					if (_runningComputers.Remove(computer) && Interlocked.Decrement(ref _allRunningComputersTotal) < 0)
 					{
 						// This should only happen in retarded developer cases (i.e. debugging in C#)
 						Interlocked.Exchange(ref _allRunningComputersTotal, 0);
@@ -435,6 +437,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 				return;
 			}
 
+			var cachedStatuses = new Dictionary<ComputerRunner, ComputerRunnerStatus>(_computerStatusCache);
 			using (SqliteConnection db = DatabaseManager.Current.Connect())
 			using (ISqliteTransaction transaction = db.BeginTransaction())
 			{
@@ -449,7 +452,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 				finally
 				{
 					// Removal happens only after a successful commit, so a failed write leaves the
-					// computers to be retried next time.
+					// computers to be retried next time, with their cached statuses restored.
 					if (completed)
 					{
 						foreach (ComputerRunner computer in _pendingFinished.Keys)
@@ -457,6 +460,13 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 							_unfinishedComputers.Remove(computer);
 						}
 						_pendingFinished.Clear();
+					}
+					else
+					{
+						foreach (var item in cachedStatuses)
+						{
+							_computerStatusCache[item.Key] = item.Value;
+						}
 					}
 				}
 			}

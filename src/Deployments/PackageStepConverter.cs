@@ -30,14 +30,14 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 					steps.Add(step);
 					if (convertiblePackageStep is NestedPackageStep nestedPackageStep)
 					{
-						ConvertRecursive(nestedPackageStep.GetNestedSteps(), (INestingStep)step);
-						// A container is checked after its children, so clearing its conditions
-						// only while skipping is still on keeps its condition from bypassing the
-						// step the run should start from.
-						if (skipSteps)
+						// A container reached while skipping lies before the start step or holds
+						// it, so its conditions are cleared to keep them from bypassing the step
+						// the run should start from.
+						if (skipSteps && startAtStepId != null)
 						{
 							nestedPackageStep.Conditions.Clear();
 						}
+						ConvertRecursive(nestedPackageStep.GetNestedSteps(), (INestingStep)step);
 					}
 					else if (skipSteps)
 					{

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using QuabeNix;
 using QuabeNix.Runner;
 using QuabeNix.ZALVOTODeploy;
@@ -50,6 +51,15 @@ namespace ZALVOTODeploy.Tests
 			{
 				runners.ForEach(runner => runner.Dispose());
 			}
+		}
+
+		static int RunningTotal => (int) typeof(DeploymentRunner).GetField("_allRunningComputersTotal", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+
+		sealed class Fails : ICondition
+		{
+			public bool IsEnabled => true;
+			public bool RequiresTarget => false;
+			public ITestResult Test(ITargetInfo target) => TestResult.Failed("Fails", "Not for this computer");
 		}
 
 		static string Rows(string sql) => string.Join(";", DeployDb.Rows(sql).Select(row => string.Join(",", row.ItemArray)));
@@ -133,11 +143,42 @@ namespace ZALVOTODeploy.Tests
 		{
 			TestData.NewDataFolder();
 			DeployDb.Execute(Packages);
+			PerformanceSettings.Current.MaxDeploymentThreads = 1;
 			Queue(1, 1, "127.0.0.1", "127.0.0.2");
-			var runners = Runners(1);
-			DeployDb.Execute("update Deployments set Status = 3");
+			Queue(2, 1, "127.0.0.3");
+			var runners = Runners(1, 2);
+			DeploymentRunner.ReconcileGlobalRunningState(runners);
+			runners.ForEach(runner => runner.StartComputers(runners, false));
+			TestData.WaitFor(() => DeployDb.Value<int>("select sum(Count) from OsStats") == 2, "started computers");
+			DeployDb.Execute("update Deployments set Status = 3 where DeploymentId = 1");
+			runners[0].UpdateStatus();
+			// Deployment 2's computer is not yet seen finished, so it is still counted.
+			Assert.Equal(1, RunningTotal);
 			Run(runners);
-			Assert.Equal("7,6;7,6", Rows(Statuses));
+			Assert.Equal("5,4;5,6;7,6", Rows(Statuses + " order by 1, 2"));
+		}
+
+		[Fact]
+		public void ComputerWhoseRunCannotBeSetUpEndsFailed()
+		{
+			TestData.NewDataFolder();
+			DeployDb.Execute(Packages + "; insert into Settings (Name, Value) values ('DeploymentSettings.MaxStepOutputSize', 'big')");
+			Queue(1, 1, "localhost");
+			Run(Runners(1));
+			Assert.Equal("6,5", Rows(Statuses));
+		}
+
+		[Fact]
+		public void StartStepInsideAContainerRunsThoughTheContainerHasACondition()
+		{
+			TestData.NewDataFolder();
+			DeployDb.Execute(Packages);
+			var steps = new[] { new NestedPackageStep { Title = "Nested", TargetPackageDefinitionId = new PackageDefinitionId(2), Conditions = { new Fails() } } };
+			var config = new RunnerConfig("localhost", "test", TimeSpan.FromMinutes(1), Dns.GetHostEntry("localhost"));
+			config.Steps.AddRange(Program.Info.Resolve<IPackageStepService>().Convert(steps, new PackageStepId(4)));
+			var runner = config.CreateRunner();
+			runner.Process();
+			Assert.Equal(new[] { true, true }, runner.GetStatus().Steps.Select(s => s.StepRan));
 		}
 
 		[Fact]
