@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using QuabeNix.Containers;
 using QuabeNix.Diagnostics;
 using QuabeNix.Library;
 using QuabeNix.License;
@@ -24,9 +25,10 @@ namespace QuabeNix.ZALVOTODeploy
 		private readonly ConcurrentDictionary<RetryQueueComputerDeployment, Object> _deployments = Threads.SafeDictionary<RetryQueueComputerDeployment, Object>();
 		/// <summary>
 		/// Retry packages waiting for a free thread; it is rebuilt from scratch on every Execute
-		/// run, so anything left over is dropped.
+		/// run, so anything left over is dropped. Finished retry deployments dequeue from their
+		/// own threads, so the queue is a concurrent one.
 		/// </summary>
-		private readonly Queue<RetryQueuePackage> _queue = new Queue<RetryQueuePackage>();
+		private readonly ConcurrentQueue<RetryQueuePackage> _queue = new ConcurrentQueue<RetryQueuePackage>();
 		private DateTime _lastExecute = DateTime.Now;
 
 		public RetryQueue() : base(GetExecuteInterval())
@@ -66,6 +68,7 @@ namespace QuabeNix.ZALVOTODeploy
 							items.OrderBy(item => item.Created).First().TryNow();
 
 						retryComputer.LastTry = DateTime.Now;
+						retryComputer.Save();
 					}
 				}
 			}
@@ -95,7 +98,7 @@ namespace QuabeNix.ZALVOTODeploy
 			// Every package not held by a deployment in this process gets its running state
 			// updated, so a flag left set by an earlier run does not block it forever.
 			RetryQueuePackage.UpdateIsRunning(RetryQueuePackage.GetAllIds().Except(_deployments.Keys.Select(item => item.RetryPackage.Id)));
-			_queue.Clear();
+			_queue.DequeueAll();
 			foreach (RetryQueueComputer retryDeploymentComputer in computers)
 			{
 				// make sure no other threads are running against this computer
@@ -163,15 +166,12 @@ namespace QuabeNix.ZALVOTODeploy
 				deployment.Dispose();
 
 				// strat the next item in the queue if there is one
-				if (_queue.Any())
+				if (_queue.TryDequeue(out RetryQueuePackage retryPackage))
 				{
-					RetryQueuePackage retryPackage = _queue.Dequeue();
 					// The computer is opened again because the queued package only carries its id.
 					RetryQueueComputer retryComputer = RetryQueueComputer.Open(retryPackage.RetryQueueComputerId);
 					StartRetryDeployment(retryPackage, retryComputer);
 				}
-
-				deployment.Dispose();
 			}
 		}
 
@@ -181,10 +181,10 @@ namespace QuabeNix.ZALVOTODeploy
 			{
 				var retryDeployment = new RetryQueueComputerDeployment(retryPackage, retryComputer);
 				retryDeployment.Finished.Subscribe(RetryDeploymentFinished);
-				retryDeployment.Start();
-				// Added after Start; if the constructor or Start throws, nothing is recorded and
-				// no thread slot is used.
+				// Added before Start, so a deployment that finishes at once is found and removed;
+				// if the constructor throws, nothing is recorded and no thread slot is used.
 				_deployments.TryAdd(retryDeployment, null);
+				retryDeployment.Start();
 
 				// Stamped with the start time of the pass, not the current time, so computers from
 				// one pass keep the same LastTry ordering.
