@@ -7,6 +7,7 @@ using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading;
 
 namespace QuabeNix.ZALVOTODeploy
 {
@@ -19,7 +20,7 @@ namespace QuabeNix.ZALVOTODeploy
 		/// </summary>
 		private static readonly ConcurrentQueue<TargetHostName> PendingComputers = new ConcurrentQueue<TargetHostName>();
 
-		private bool _refreshAll;
+		private int _refreshAll;
 
 		public NotifyRefreshDeploymentsThread() : base(TimeSpan.FromSeconds(2))
 		{
@@ -34,15 +35,17 @@ namespace QuabeNix.ZALVOTODeploy
 		protected override void Execute()
 		{
 			TargetHostName[] computers = PendingComputers.DequeueAll().Distinct().ToArray();
+			// Read and cleared at once, so a refresh-all requested while this runs is kept for the next run.
+			bool refreshAll = Interlocked.Exchange(ref _refreshAll, 0) == 1;
 
 			// With nothing queued and no refresh-all pending, nothing is sent.
-			if (computers.IsEmpty() && !_refreshAll)
+			if (computers.IsEmpty() && !refreshAll)
 			{
 				return;
 			}
 
 			// A refresh-all covers the dequeued computers, so they are not sent on their own.
-			if (_refreshAll)
+			if (refreshAll)
 			{
 				ZALVOTOInventoryServer.Current.PublishNotifyRefreshAll();
 			}
@@ -50,7 +53,6 @@ namespace QuabeNix.ZALVOTODeploy
 			{
 				ZALVOTOInventoryServer.Current.PublishNotifyRefreshComputers(computers);
 			}
-			_refreshAll = false;
 		}
 
 		private void PropertyChangedOnPublished(object sender, PropertyChangedEventArgs e)
@@ -58,7 +60,7 @@ namespace QuabeNix.ZALVOTODeploy
 			// Set only on a switch into enterprise mode, not on other licence changes.
 			if (ProductLicense.Current.IsEnterpriseMode && e.HasProperty(AAProductLicense.IsEnterpriseModeProperty.Name))
 			{
-				_refreshAll = true;
+				Interlocked.Exchange(ref _refreshAll, 1);
 			}
 		}
 	}

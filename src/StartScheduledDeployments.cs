@@ -58,9 +58,13 @@ namespace QuabeNix.ZALVOTODeploy
             // Only refresh every 5 minutes...
             if (_lastRefresh.Elapsed().TotalMinutes >= 5)
             {
-                // Full reload every 5 minutes also drops entries whose change events were missed.
-                PendingSchedules.Clear();
-                _scheduleDataManager.OpenAll().ForEach(item => PendingSchedules[item.Id] = item);
+                // Full reload every 5 minutes also drops entries whose change events were missed;
+                // it holds the cache so a change event cannot be overwritten by an older copy.
+                lock (PendingSchedules)
+                {
+                    PendingSchedules.Clear();
+                    _scheduleDataManager.OpenAll().ForEach(item => PendingSchedules[item.Id] = item);
+                }
                 _lastRefresh = DateTime.Now;
             }
 
@@ -88,12 +92,15 @@ namespace QuabeNix.ZALVOTODeploy
 
         private void ScheduleChanged(ScheduleId scheduleId)
         {
-            // Removed first so a deleted schedule, which no longer opens, stays out of the cache.
-            PendingSchedules.TryRemove(scheduleId, out _);
+            lock (PendingSchedules)
+            {
+                // Removed first so a deleted schedule, which no longer opens, stays out of the cache.
+                PendingSchedules.TryRemove(scheduleId, out _);
 
-            var schedule = _scheduleDataManager.Open(scheduleId);
-            if (schedule != null)
-                PendingSchedules.TryAdd(scheduleId, schedule);
+                var schedule = _scheduleDataManager.Open(scheduleId);
+                if (schedule != null)
+                    PendingSchedules.TryAdd(scheduleId, schedule);
+            }
         }
 
         private void StartSchedule([NotNull] Schedule schedule)

@@ -74,8 +74,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 					// Waits at most five seconds so a hung remote service cannot block service
 					// shutdown.
 					Task.Run(() => service.Shutdown()).Wait(TimeSpan.FromSeconds(5));
-				} catch (RemotingException) {
-				} catch (AppDomainUnloadedException) {
+				} catch (AggregateException exception) when (exception.InnerException is RemotingException || exception.InnerException is AppDomainUnloadedException) {
 				} catch (Exception exception) {
 					Log.Current.Error(exception);
 					try {
