@@ -118,8 +118,7 @@ namespace QuabeNix.ZALVOTODeploy
 
             config.Diagnostics.SetLogInfo($"Retry: {RetryPackage.Id}");
 
-            var actualRunAs = DeploymentDataManager.Current.GetActualRunAsUser(deployment);
-            config.Authentication.RunAs = actualRunAs;
+            config.Authentication.RunAs = DeploymentDataManager.Current.GetActualRunAsUser(deployment);
 
             config.Files.Set(Package.Definition.ActualCopyMode == CopyMode.CopyToTarget, PerformanceSettings.Current.BandwidthLimitPercent);
             config.Files.MaxOutputSize = DeploymentSettings.Current.MaxStepOutputSize;

@@ -30,7 +30,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
     internal sealed class ComputerRunner : IDisposable
     {
         readonly ManualResetEventSlim _finishedTrigger = new ManualResetEventSlim();
-        [NotNull] readonly ITargetHostNameService _targetHostNameService = ((IProgramInfo) Program.Info).Resolve<ITargetHostNameService>();
+        [NotNull] readonly ITargetHostNameService _targetHostNameService = Program.Info.Resolve<ITargetHostNameService>();
         readonly IEnumerable<TargetFilter> _targetFilters;
         readonly OnDemand<IReadOnlyDictionary<TargetHostName, Credentials>> _inventoryCredentials;
         readonly Credentials _deploymentCredentials;
@@ -90,7 +90,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
         /// <summary>
         /// The stored setting is used if it parses, otherwise 2000 ms.
         /// </summary>
-        int PingTimeoutInMilliseconds =>(((SqliteDatabaseManager) DatabaseManager.Current).ReadSetting("PingTimeoutInMilliseconds")).AsInt(2000);
+        int PingTimeoutInMilliseconds => DatabaseManager.Current.ReadSetting("PingTimeoutInMilliseconds").AsInt(2000);
 
         public override string ToString()
         {
@@ -110,7 +110,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
             // The name taken as given, kept apart from ResolvedHostName, which comes from the
             // lookup.
             SourceTargetName = new TargetHostName(sourceComputer.Name);
-            var loadStrategy = ((IProgramInfo) Program.Info).Resolve<DeployWorkLoadStrategy>();
+            var loadStrategy = Program.Info.Resolve<DeployWorkLoadStrategy>();
             _work = loadStrategy.Load(new DeployWorkLoadStrategy.Arguments(packageDefinition.Id, sourceComputer.StartStep, sourceComputer.HostName));
             // CreateRunnerConfig() needs the HostEntry, so start resolving it right away.
             _hostDetails = new OnDemand<(IPHostEntry HostEntry, TargetHostName HostName)>(() => _targetHostNameService.Lookup(sourceComputer.HostName));
@@ -321,14 +321,12 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
                         {
                             if (!SendWake())
                             {
-                                var wakeOnlanException = new WakeOnLanException();
-                                config.Conditions.Add(new FailedCondition(wakeOnlanException));
+                                config.Conditions.Add(new FailedCondition(new WakeOnLanException()));
                             }
                         }
                         else
                         {
-                            var pingBeforeException = new PingBeforeException(config.HostEntry.AddressList);
-                            config.Conditions.Add(new FailedCondition(pingBeforeException));
+                            config.Conditions.Add(new FailedCondition(new PingBeforeException(config.HostEntry.AddressList)));
                         }
                     }
                 }
@@ -339,8 +337,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
                     // fails.
                     if (!TryConnecting() && !SendWake())
                     {
-                        var wakeOnlanException = new WakeOnLanException();
-                        config.Conditions.Add(new FailedCondition(wakeOnlanException));
+                        config.Conditions.Add(new FailedCondition(new WakeOnLanException()));
                     }
                 }
                 Runner = config.CreateRunner();
@@ -467,7 +464,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
         public void Dispose()
         {
             _finishedTrigger?.Dispose();
-            ((IDisposable) Runner)?.Dispose();
+            Runner?.Dispose();
         }
 
 

@@ -33,11 +33,11 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 		}
 
 		public DeploymentRunnerThread(
-			INotificationService notificationServiceService,
+			INotificationService notificationService,
 			IDeploymentDataManager deploymentDataManager)
 			: base(TimeSpan.FromSeconds(0.25))
 		{
-			_notificationService = notificationServiceService;
+			_notificationService = notificationService;
 			_deploymentDataManager = deploymentDataManager;
 			_deploymentDataManager.Inserted.Published += DeploymentInserted;
 			// Deployments already queued are picked up at start so they are not lost across a

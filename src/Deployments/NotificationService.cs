@@ -89,14 +89,14 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
 
 		private AppDomain CreateAppDomain()
 		{
-			var configuration = Program.Info.ConsoleExecutable;
+			var consoleExecutable = Program.Info.ConsoleExecutable;
 			// The domain loads from the console executable's folder and configuration, so that
 			// file must exist.
-			if (File.Exists(configuration))
+			if (File.Exists(consoleExecutable))
 			{
 				var appDomainSetup = new AppDomainSetup();
-				appDomainSetup.ApplicationBase = Path.GetDirectoryName(configuration);
-				appDomainSetup.ConfigurationFile = configuration + ".config";
+				appDomainSetup.ApplicationBase = Path.GetDirectoryName(consoleExecutable);
+				appDomainSetup.ConfigurationFile = consoleExecutable + ".config";
 				appDomainSetup.ApplicationName = AppDomain.CurrentDomain.SetupInformation.ApplicationName;
 				appDomainSetup.LoaderOptimization = LoaderOptimization.MultiDomainHost;
 				return Assertion.NotNull(AppDomain.CreateDomain("NotificationService", null, appDomainSetup));

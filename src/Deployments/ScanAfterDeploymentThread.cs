@@ -64,7 +64,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments
                 {
                     // The host-name set removes duplicates, so a computer queued twice in one pass
                     // is scanned once.
-                    InventoryScanProfileServer.Current.ScanComputers(group.Key, @group.Select(item => item.ResolvedHostName.FullyQualifiedName).ToHashSet());
+                    InventoryScanProfileServer.Current.ScanComputers(group.Key, group.Select(item => item.ResolvedHostName.FullyQualifiedName).ToHashSet());
                 }
                 catch (Exception ex)
                 {

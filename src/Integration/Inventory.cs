@@ -57,7 +57,7 @@ namespace QuabeNix.ZALVOTODeploy.Integration
 	// Transfers to and from plain objects, through their JSON form.
 	internal static class TransferJson
 	{
-		internal static Transfer From(object value) => ((TransferFormat) TransferFormat.Json).ParseOrDefault(JsonConvert.SerializeObject(value));
+		internal static Transfer From(object value) => TransferFormat.Json.ParseOrDefault(JsonConvert.SerializeObject(value));
 		internal static T Read<T>(Transfer value) => value == null ? default(T) : JsonConvert.DeserializeObject<T>(value.AsJson);
 	}
 

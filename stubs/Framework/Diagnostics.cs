@@ -30,7 +30,7 @@ namespace QuabeNix.Diagnostics
 
 		public static class Debug
 		{
-			public static readonly EventId Axo18284PackageLibraryRepo = new EventId(2001, nameof(Axo18284PackageLibraryRepo));
+			public static readonly EventId PackageLibraryRepo = new EventId(2001, nameof(PackageLibraryRepo));
 		}
 	}
 

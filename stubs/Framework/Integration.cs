@@ -92,7 +92,7 @@ namespace QuabeNix.Integration
 			return new ResponseSession(channel, messageHandler);
 		}
 
-		internal static Transfer Parse(string json) => ((TransferFormat) TransferFormat.Json).ParseOrDefault(json) ?? new TransferNull();
+		internal static Transfer Parse(string json) => TransferFormat.Json.ParseOrDefault(json) ?? new TransferNull();
 
 		public interface ISession
 		{

@@ -175,7 +175,7 @@ namespace QuabeNix.Integration
 		private void RunRequestFile(string file)
 		{
 			string name = Path.GetFileNameWithoutExtension(file);
-			Transfer request = ((TransferFormat) TransferFormat.Json).ParseOrDefault(File.ReadAllText(file));
+			Transfer request = TransferFormat.Json.ParseOrDefault(File.ReadAllText(file));
 			if (request == null && File.GetLastWriteTime(file).Elapsed() < TimeSpan.FromSeconds(5))
 			{
 				return; // probably still being written

@@ -307,9 +307,9 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
 						{
 							deployment.Run();
 						}
-						catch (Exception exception2)
+						catch (Exception exception)
 						{
-							Log.Current.Ignore(exception2);
+							Log.Current.Ignore(exception);
 						}
 						finally
 						{
@@ -323,9 +323,9 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
 						}
 					}));
 				}
-				catch (Exception exception2)
+				catch (Exception exception)
 				{
-					Log.Current.Error(exception2, "Unable to start Deployment");
+					Log.Current.Error(exception, "Unable to start Deployment");
 					throw;
 				}
 				break;
@@ -400,9 +400,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
 
 		public static void SendDeployWithAgent(Message message)
 		{
-			Streamer streamer = new Streamer();
-			Transfer obj = message.PrepareForSibling(streamer);
-			QuabeNix.ZALVOTODeploy.Integration.ZALVOTOInventoryDatabase.Current.DeployWithAgent(obj);
+			QuabeNix.ZALVOTODeploy.Integration.ZALVOTOInventoryDatabase.Current.DeployWithAgent(message.PrepareForSibling(new Streamer()));
 		}
 
 		public void SendStatus([NotNull] StatusMessage statusMessage)
@@ -595,7 +593,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
 					{
 						while (true)
 						{
-							Guid valueId = In.ReadGuid();
+							Guid messageId = In.ReadGuid();
 							// Each frame is an id GUID, a type byte, a format name, and a JSON
 							// body; only the JSON format is accepted.
 							MessageType messageType = (MessageType)(byte)In.ReadByte();
@@ -604,7 +602,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
 							{
 								throw new NotSupportedException($"Incorrect format specified, expected {typeof(TransferFormatJson)} but received {format}");
 							}
-							Transfer transfer = ((QuabeNix.Data.TransferFormat)TransferFormat.Json).ParseOrDefault(In.ReadString()) ?? new TransferNull();
+							Transfer transfer = TransferFormat.Json.ParseOrDefault(In.ReadString()) ?? new TransferNull();
 							switch (messageType)
 							{
 							case MessageType.Request:
@@ -612,14 +610,14 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
 								// handler does not block replies to this side's own requests.
 								Tasks.FireAndForget(Task.Run(delegate
 								{
-									HandleMessage(valueId, transfer, _messageHandler);
+									HandleMessage(messageId, transfer, _messageHandler);
 								}));
 								break;
 							case MessageType.Success:
 							{
 								// A reply whose id is unknown, for example after a timeout, is
 								// dropped.
-								if (SentMessages.TryRemove(valueId, out TaskCompletionSource<Transfer> completedMessage))
+								if (SentMessages.TryRemove(messageId, out TaskCompletionSource<Transfer> completedMessage))
 								{
 									completedMessage.SetResult(transfer);
 								}
@@ -627,7 +625,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
 							}
 							case MessageType.Failed:
 							{
-								if (SentMessages.TryRemove(valueId, out TaskCompletionSource<Transfer> failedMessage))
+								if (SentMessages.TryRemove(messageId, out TaskCompletionSource<Transfer> failedMessage))
 								{
 									failedMessage.SetException(new ErrorException(ParseError(transfer)));
 								}
@@ -641,20 +639,16 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
 						// When the pipe fails or the sibling closes it, every pending request is
 						// faulted with the same exception so no waiter hangs, and the reader
 						// thread then ends.
-						while (true)
+						try
 						{
-							try
+							while (SentMessages.Keys.FirstOrDefault() is Guid key && SentMessages.TryRemove(key, out TaskCompletionSource<Transfer> value))
 							{
-								while (SentMessages.Keys.FirstOrDefault() is Guid key && SentMessages.TryRemove(key, out TaskCompletionSource<Transfer> value))
-								{
-									value.SetException(exception);
-								}
+								value.SetException(exception);
 							}
-							catch
-							{
-								// ignored
-							}
-							break;
+						}
+						catch
+						{
+							// ignored
 						}
 					}
 				}

@@ -137,9 +137,9 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
             var config = SourceConfig;
             var result = new AgentRunnerConfig(null, config.RunnerName, config.Timeout);
 
-            if (StartMessage is ContinueDeploymentMessage)
+            if (StartMessage is ContinueDeploymentMessage continueMessage)
             {
-                result.ContinueStatus = ((ContinueDeploymentMessage) StartMessage).Status;
+                result.ContinueStatus = continueMessage.Status;
             }
 
             result.Files.Set(true, config.Files.BandwidthThrottlePercent);
@@ -173,9 +173,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
                     if (AgentStatus == AgentStatus.ReadyForRemoteDeployments)
                     {
                         PackageDownloader.Cleanup();
-                        var pd = new PackageDownloader(LibraryVersionId);
-                        var defn = pd.DownloadAndExtract();
-                        PackageDefinition.UpdateFrom(defn);
+                        PackageDefinition.UpdateFrom(new PackageDownloader(LibraryVersionId).DownloadAndExtract());
                     }
                 }
                 catch (Exception ex)
@@ -249,9 +247,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
                 }
             }
 
-            var msg = new StatusMessage(Id, status, target, Interlocked.Increment(ref _updateStatusSerial));
-
-            Service.SendStatus(msg);
+            Service.SendStatus(new StatusMessage(Id, status, target, Interlocked.Increment(ref _updateStatusSerial)));
             _lastStatus = status;
             LastTargetInfo = target;
         }
@@ -426,7 +422,7 @@ namespace QuabeNix.ZALVOTODeploy.Deployments.Agent
                 if (AppInfo.IsQAMode)
                 {
                     var files = FileSystem.GetAllFiles(RepositoryFolder.FullName, null);
-                    Log.Current.Debug(CommonEventIds.Debug.Axo18284PackageLibraryRepo,
+                    Log.Current.Debug(CommonEventIds.Debug.PackageLibraryRepo,
                         action + "-" + RepositoryFolder.FullName + Environment.NewLine + string.Join(", ", files));
                 }
             }
