@@ -120,10 +120,10 @@ namespace QuabeNix.ZALVOTODeploy
 		// An aborting deployment ends Aborted; otherwise Failed if a computer failed, Aborted if one was aborted, else Successful.
 		static void Finish(SqliteConnection db, DeploymentId id)
 		{
-			string computers = "exists (select 1 from DeploymentComputers c where c.DeploymentId = Deployments.DeploymentId and c.Status = ";
+			string anyComputerWithStatus = "exists (select 1 from DeploymentComputers c where c.DeploymentId = Deployments.DeploymentId and c.Status = ";
 			db.Execute($@"update Deployments set Ended = @1, Status = case when Status = {(int) DeploymentStatus.Aborting} then {(int) DeploymentStatus.Aborted}
-				when {computers}{(int) DeploymentComputerStatus.Failed}) then {(int) DeploymentStatus.Failed}
-				when {computers}{(int) DeploymentComputerStatus.Aborted}) then {(int) DeploymentStatus.Aborted} else {(int) DeploymentStatus.Successful} end
+				when {anyComputerWithStatus}{(int) DeploymentComputerStatus.Failed}) then {(int) DeploymentStatus.Failed}
+				when {anyComputerWithStatus}{(int) DeploymentComputerStatus.Aborted}) then {(int) DeploymentStatus.Aborted} else {(int) DeploymentStatus.Successful} end
 				where DeploymentId = @0 and Status < {(int) DeploymentStatus.Successful}", id, DateTime.Now);
 		}
 

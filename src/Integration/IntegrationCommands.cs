@@ -43,7 +43,7 @@ namespace QuabeNix.ZALVOTODeploy.Integration
 		public override Transfer Execute(Transfer request)
 		{
 			var packageId = new PackageId(int.Parse(request["PackageId"].StringValue));
-			var deployment = _deployments.Create(null, packageId, request["Computers"].ListItems.Select(item => (ITargetComputer) new TargetComputer(item.StringValue)).ToList());
+			var deployment = _deployments.Create(null, packageId, request["Computers"].ListItems.Select(item => new TargetComputer(item.StringValue)).ToList());
 			_deployments.Save(deployment);
 			return TransferJson.From(new { DeploymentId = deployment.Id.Value });
 		}

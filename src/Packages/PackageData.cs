@@ -88,18 +88,18 @@ namespace QuabeNix.ZALVOTODeploy.Packages
 
 		internal PackageStep OpenStep(PackageStepId id) => DeployDb.Rows(StepQuery + "s.PackageStepId = @0", id).Select(CreateStep).FirstOrDefault();
 
-		internal void Insert(SqliteConnection db, PackageDefinition d)
+		internal void Insert(SqliteConnection db, PackageDefinition definition)
 		{
 			db.Insert("PackageDefinitions", "Timeout, CopyMode, ScanAfterDeployment, InventoryScanProfileId, RunAs, HasBeenModified",
-				d.Timeout, d.ActualCopyMode, d.ActualScanAfterDeployment, d.ActualInventoryScanProfileId, d.RunAs, d.HasBeenModified);
-			d.Id = db.GetLastInsertId<PackageDefinitionId>();
+				definition.Timeout, definition.ActualCopyMode, definition.ActualScanAfterDeployment, definition.ActualInventoryScanProfileId, definition.RunAs, definition.HasBeenModified);
+			definition.Id = db.GetLastInsertId<PackageDefinitionId>();
 			var position = 0;
-			foreach (PackageStep s in d.Steps)
+			foreach (PackageStep step in definition.Steps)
 			{
-				db.Insert("PackageSteps", "PackageDefinitionId, Position, Type, Title, FilePath, CommandText, TargetPackageDefinitionId", d.Id, position++,
-					s is InstallStep ? "Install" : s is NestedPackageStep ? "NestedPackage" : "Command", s.Title, s.FilePath, s.CommandText,
-					(s as NestedPackageStep)?.TargetPackageDefinitionId);
-				s.Id = db.GetLastInsertId<PackageStepId>();
+				db.Insert("PackageSteps", "PackageDefinitionId, Position, Type, Title, FilePath, CommandText, TargetPackageDefinitionId", definition.Id, position++,
+					step is InstallStep ? "Install" : step is NestedPackageStep ? "NestedPackage" : "Command", step.Title, step.FilePath, step.CommandText,
+					(step as NestedPackageStep)?.TargetPackageDefinitionId);
+				step.Id = db.GetLastInsertId<PackageStepId>();
 			}
 		}
 

@@ -94,7 +94,7 @@ namespace QuabeNix.Runner
 			{
 				// A thread abort is rethrown after this block; the status still records it.
 				Change(() => _status.FinishError(ex is ThreadAbortException ? new AbortedException() : ex));
-				// A target that cannot be reached also fails Process itself: the retry queue's run (RQCD) learns it so.
+				// A target that cannot be reached also fails Process itself: the retry queue's run (RetryQueueComputerDeployment) learns it so.
 				if (RunnerException.IsOfflineException(ex))
 				{
 					throw;

@@ -36,19 +36,19 @@ namespace ZALVOTODeploy.Tests
 		[Fact]
 		public void AgentRunsBothStepsAndReportsRisingStatusesUntilFinished()
 		{
-			var (statuses, server) = Run(false);
+			var (statuses, serverStatus) = Run(false);
 			Assert.Equal(Enumerable.Range(1, statuses.Count), statuses.Select(s => s.Serial));
 			Assert.False(statuses[0].Status.IsFinished);
 			Assert.Equal(RunnerStage.Successful, statuses.Last().Status.Stage);
-			Assert.Equal(RunnerStage.Successful, server.Stage);
-			Assert.Equal(2, server.Steps.Count(s => s.StepRan));
+			Assert.Equal(RunnerStage.Successful, serverStatus.Stage);
+			Assert.Equal(2, serverStatus.Steps.Count(s => s.StepRan));
 		}
 
 		[Fact]
 		public void AbortWhileRunningEndsTheRunAborted()
 		{
-			var (statuses, server) = Run(true);
-			Assert.False(server.IsFinished);
+			var (statuses, serverStatus) = Run(true);
+			Assert.False(serverStatus.IsFinished);
 			Assert.Equal(RunnerStage.Aborted, statuses.Last().Status.Stage);
 			Assert.Equal(1, statuses.Last().Status.Steps.Count(s => s.StepRan));
 		}
